@@ -1,0 +1,196 @@
+using System;
+
+
+
+namespace Dapper
+{
+    /// <summary>
+    /// Wraps Dapper calls on one connection, opening it before each call and closing it after. The
+    /// caller owns the connection; this class only opens and closes it, never disposes it.
+    /// </summary>
+    public class DBManager
+    {
+        /// <summary>
+        /// Each call opens this connection, so it has to be closed when a call starts, and calls on
+        /// one instance must not overlap.
+        /// </summary>
+        public System.Data.IDbConnection connection = null;
+
+        public DBManager(System.Data.IDbConnection connection)
+        {
+            this.connection = connection;
+        }
+
+        /// <summary>
+        /// Purge the query cache
+        /// </summary>
+        public void PurgeQueryCache()
+        {
+            // Dapper's query cache is static, so this clears it for every connection in the
+            // process, not only this one.
+            SqlMapper.PurgeQueryCache();
+        }
+
+        /// <summary>
+        /// Execute a command that returns no resultset
+        /// </summary>
+        /// <param name="param">The parameters to use for this command</param>
+        public int Execute(string sql, object param)
+        {
+
+            connection.Open();
+
+            // If param is a list of objects, Dapper runs the command once per element and returns
+            // the summed count.
+            int result = SqlMapper.Execute(connection, sql, param);
+            connection.Close();
+
+            return result;
+        }
+
+        /// <summary>
+        /// Execute a command that returns no resultset
+        /// </summary>
+        /// <param name="param">The parameters to use for this command</param>
+        /// <param name="transaction">The transaction to use for this command</param>
+        /// <param name="commandTimeout">Number of seconds before command execution timeout</param>
+        /// <param name="commandType">Is it a stored proc or a batch?</param>
+        public int Execute(string sql, object param, System.Data.IDbTransaction transaction, int? commandTimeout, System.Data.CommandType? commandType)
+        {
+            connection.Open();
+
+            int result = SqlMapper.Execute(connection, sql, param, transaction, commandTimeout, commandType);
+            connection.Close();
+
+            return result;
+        }
+
+        /// <summary>
+        /// Return a list of dynamic objects, reader is closed after the call
+        /// </summary>
+        /// <param name="param">The parameters to use for this command</param>
+        public System.Collections.Generic.IEnumerable<T> Query<T>(string sql, object param)
+        {
+            connection.Open();
+            // Dapper buffers by default, so all rows are in memory before Close runs.
+            System.Collections.Generic.IEnumerable<T> result = SqlMapper.Query<T>(connection, sql, param);
+            connection.Close();
+
+            return result;
+        }
+
+        /// <summary>
+        /// Executes a query, returning the data typed as per T
+        /// </summary>
+        /// <typeparam name="T">The type to return, a sequence of these is returned.</typeparam>
+        /// <param name="param">The parameters to use for this command</param>
+        /// <param name="transaction">The transaction to use for this command</param>
+        /// <param name="buffered">Should the data be buffered before returning?</param>
+        /// <param name="commandTimeout">Number of seconds before command execution timeout</param>
+        /// <param name="commandType">Is it a stored proc or a batch?</param>
+        /// <returns>A sequence of data of <typeparamref name="T"/></returns>
+        public System.Collections.Generic.IEnumerable<T> Query<T>(string sql, object param, bool buffered, System.Data.IDbTransaction transaction, int? commandTimeout, System.Data.CommandType? commandType)
+        {
+            connection.Open();
+
+            System.Collections.Generic.IEnumerable<T> result = SqlMapper.Query<T>(connection, sql, param, buffered, transaction, commandTimeout, commandType);
+
+            // Close runs before the caller enumerates the result, so the rows must already be read
+            // by then; with buffered false they are not.
+            connection.Close();
+
+            return result;
+        }
+
+        /// <summary>
+        /// Maps a query to objects
+        /// </summary>
+        /// <typeparam name="TFirst">The first type in the recordset</typeparam>
+        /// <typeparam name="TSecond">The second type in the recordset</typeparam>
+        /// <typeparam name="TReturn">The return type</typeparam>
+        /// <param name="sql">The SQL to execute</param>
+        /// <param name="map">The function to map row types to the return type</param>
+        /// <param name="param">The parameters to use for the query</param>
+        /// <param name="transaction">The transaction to use for the query</param>
+        /// <param name="buffered">Whether to buffer results in memory</param>
+        /// <param name="splitOn">The field we should split and read the second object from (default: id)</param>
+        /// <param name="commandTimeout">Number of seconds before command execution timeout</param>
+        /// <param name="commandType">Is it a stored proc or a batch?</param>
+        /// <returns></returns>
+        public System.Collections.Generic.IEnumerable<TReturn> Query<TFirst, TSecond, TReturn>(
+            string sql, Func<TFirst, TSecond, TReturn> map, object param, System.Data.IDbTransaction transaction, 
+            bool buffered, string splitOn, int? commandTimeout, System.Data.CommandType? commandType)
+        {
+
+
+            connection.Open();
+
+            // splitOn names the column where the second type's fields begin; map runs once per row
+            // to join the two objects.
+            System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TReturn>(connection, sql, map, param, buffered, transaction, splitOn, commandTimeout, commandType);
+
+            connection.Close();
+
+            return result;
+        }
+
+        /// <summary>
+        /// Perform a multi mapping query with 3 input types. This returns a single type.
+        /// </summary>
+        /// <typeparam name="TFirst">The first type in the recordset</typeparam>
+        /// <typeparam name="TSecond">The second type in the recordset</typeparam>
+        /// <typeparam name="TThird">The third type in the recordset</typeparam>
+        /// <typeparam name="TReturn">The return type</typeparam>
+        /// <param name="sql">The SQL to execute for this query</param>
+        /// <param name="map">The function to map row types to the return type</param>
+        /// <param name="param">The parameters to use for this query</param>
+        /// <param name="transaction">The transaction to use for this query</param>
+        /// <param name="buffered">Whether to buffer the results in memory</param>
+        /// <param name="splitOn">The field we should split and read the second object from (default: id)</param>
+        /// <param name="commandTimeout">Number of seconds before command execution timeout</param>
+        /// <param name="commandType">Is it a stored proc or a batch?</param>
+        public System.Collections.Generic.IEnumerable<TReturn> Query<TFirst, TSecond, TThird, TReturn>(
+            string sql, Func<TFirst, TSecond, TThird, TReturn> map, object param, System.Data.IDbTransaction transaction, bool buffered, string splitOn, int? commandTimeout, System.Data.CommandType? commandType)
+        {
+
+            connection.Open();
+
+            // With three types, splitOn lists two split columns separated by commas, for example
+            // "Id,Id".
+            System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TThird, TReturn>(connection, sql, map, param, buffered, transaction, splitOn, commandTimeout, commandType);
+            connection.Close();
+
+            return result;
+        }
+
+        /// <summary>
+        /// Perform a multi mapping query with 4 input types. This returns a single type.
+        /// </summary>
+        /// <typeparam name="TFirst">The first type in the recordset</typeparam>
+        /// <typeparam name="TSecond">The second type in the recordset</typeparam>
+        /// <typeparam name="TThird">The third type in the recordset</typeparam>
+        /// <typeparam name="TFourth">The fourth type in the recordset</typeparam>
+        /// <typeparam name="TReturn">The return type</typeparam>
+        /// <param name="sql">The SQL to execute for this query</param>
+        /// <param name="map">The function to map row types to the return type</param>
+        /// <param name="param">The parameters to use for this query</param>
+        /// <param name="transaction">The transaction to use for this query</param>
+        /// <param name="buffered">Whether to buffer the results in memory</param>
+        /// <param name="splitOn">The field we should split and read the second object from (default: id)</param>
+        /// <param name="commandTimeout">Number of seconds before command execution timeout</param>
+        /// <param name="commandType">Is it a stored proc or a batch?</param>
+        /// <returns></returns>
+        public System.Collections.Generic.IEnumerable<TReturn> Query<TFirst, TSecond, TThird, TFourth, TReturn>(
+            string sql, Func<TFirst, TSecond, TThird, TFourth, TReturn> map, object param, System.Data.IDbTransaction transaction, bool buffered, string splitOn, int? commandTimeout, System.Data.CommandType? commandType)
+        {
+
+            connection.Open();
+
+            // With four types, splitOn lists three split columns separated by commas.
+            System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TThird, TFourth, TReturn>(connection, sql, map, param, buffered, transaction, splitOn, commandTimeout, commandType);
+            connection.Close();
+
+            return result;
+        }
+    }
+}
