@@ -93,7 +93,7 @@ namespace Dapper
         {
             connection.Open();
 
-            System.Collections.Generic.IEnumerable<T> result = SqlMapper.Query<T>(connection, sql, param, buffered, transaction, commandTimeout, commandType);
+            System.Collections.Generic.IEnumerable<T> result = SqlMapper.Query<T>(connection, sql, param, transaction, buffered, commandTimeout, commandType);
 
             // Close runs before the caller enumerates the result, so the rows must already be read
             // by then; with buffered false they are not.
@@ -127,7 +127,7 @@ namespace Dapper
 
             // splitOn names the column where the second type's fields begin; map runs once per row
             // to join the two objects.
-            System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TReturn>(connection, sql, map, param, buffered, transaction, splitOn, commandTimeout, commandType);
+            System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
 
             connection.Close();
 
@@ -157,7 +157,7 @@ namespace Dapper
 
             // With three types, splitOn lists two split columns separated by commas, for example
             // "Id,Id".
-            System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TThird, TReturn>(connection, sql, map, param, buffered, transaction, splitOn, commandTimeout, commandType);
+            System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TThird, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
             connection.Close();
 
             return result;
@@ -187,7 +187,7 @@ namespace Dapper
             connection.Open();
 
             // With four types, splitOn lists three split columns separated by commas.
-            System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TThird, TFourth, TReturn>(connection, sql, map, param, buffered, transaction, splitOn, commandTimeout, commandType);
+            System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TThird, TFourth, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
             connection.Close();
 
             return result;

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 namespace FensaVo.Base.Mail
 {
     /// <summary>
-    /// A plain list of Mail items with no added behaviour.
+    /// A plain list of MailInfo items with no added behaviour.
     /// </summary>
-    public class MailCollection : List<Mail>
+    public class MailCollection : List<MailInfo>
     {
         public MailCollection() : base()
         {

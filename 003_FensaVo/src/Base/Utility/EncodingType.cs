@@ -1,0 +1,9 @@
+namespace FensaVo.Base.Utility
+{
+    public enum EncodingType
+    {
+        ANSI,
+        UTF8,
+        Unicode
+    }
+}
