@@ -148,7 +148,6 @@ namespace FensaVo.Driver {
 							{
 								cr.Success = false;
 							}
-							m_cmdid = 0;
 						} break;
 					case IRQ_Ctl_Commands.HasObst:
 					default:
@@ -259,7 +258,6 @@ namespace FensaVo.Driver {
 						{
 							cr.Success = false;
 						}
-						m_cmdid = 0;
 					} break;
 				case IRQ_Ctl_Commands.HasObst:
 				default:
