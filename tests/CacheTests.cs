@@ -39,5 +39,68 @@ namespace FensaVo.Tests
             Assert.Equal(0, cache.Count);
             cache.Close(true);
         }
+        [Fact]
+        public void LRUCache_EntryExpires_RemoveAndClose()
+        {
+            var cache = new LRUCache(50, TimeSpan.FromMilliseconds(600));
+            cache.Set("a", (object)"A", TimeSpan.FromMilliseconds(400));
+            cache.Set("b", (object)"B", TimeSpan.FromMilliseconds(400));
+            cache.Set("c", "C");
+            Thread.Sleep(1000);
+            Assert.Null(cache.Get("a"));
+            Assert.Null(cache.Get("b"));
+            Assert.Equal("C", cache.Get("c"));
+            cache.Remove("c");
+            Assert.Null(cache.Get("c"));
+            cache.Set("a", "A");
+            cache.Close(true);
+            Assert.Null(cache.Get("a"));
+        }
+
+        [Fact]
+        public void LRUCacheGeneric_RemovedFires_ForEachInUseOrder()
+        {
+            var cache = new LRUCache<int, string>(50, TimeSpan.FromMilliseconds(500));
+            var removed = new List<KeyValuePair<int, string>>();
+            cache.Removed += kv => { lock (removed) removed.Add(kv); };
+            cache.Set(1, "one");
+            cache.Set(2, "two");
+            cache.Set(3, "three");
+            Assert.Equal("one", cache.Get(1));
+            var order = new List<int>();
+            cache.ForEach(kv => order.Add(kv.Key));
+            Assert.Equal(new[] { 2, 3, 1 }, order);
+            Assert.Equal(new[] { 2, 3, 1 }, cache.GetItems().Select(kv => kv.Key));
+            cache.Remove(3);
+            Assert.Equal(2, cache.Count);
+            WaitFor(removed, 2);
+            lock (removed)
+                Assert.Equal(new[] { new KeyValuePair<int, string>(2, "two"), new KeyValuePair<int, string>(1, "one") }, removed);
+            cache.Close(true);
+        }
+
+        [Fact]
+        public void IRQ_Cache_RelativeAndAbsoluteEntriesLeaveWithCallback()
+        {
+            using (var cache = new IRQ_Cache())
+            {
+                var expired = new List<string>();
+                CacheExpireCallback cb = (key, value) => { lock (expired) expired.Add(key + "=" + value); };
+                cache.AddCache("rel", 1, TimeSpan.FromMilliseconds(100), cb);
+                cache.AddCache("abs", 2, DateTime.Now.AddMilliseconds(1500), cb);
+                cache.AddCache("keep", 3);
+                Assert.True(cache.IsKeyUsed("rel"));
+                WaitFor(expired, 2);
+                lock (expired) Assert.Equal(new[] { "rel=1", "abs=2" }, expired);
+                Assert.False(cache.IsKeyUsed("rel"));
+                Assert.Null(cache.GetCache("abs"));
+                Assert.Equal(3, cache.GetCache("keep"));
+                cache.Remove("keep");
+                Assert.False(cache.IsKeyUsed("keep"));
+                cache.AddCache("x", 4);
+                cache.Clear();
+                Assert.Null(cache.GetCache("x"));
+            }
+        }
     }
 }

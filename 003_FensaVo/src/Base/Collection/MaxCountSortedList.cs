@@ -120,9 +120,8 @@ namespace FensaVo.Base.Collection
                 }
                 else //保留小聚录
                 {
-                    // This compares with Keys[0], the smallest key, not the largest, so only keys
-                    // below the current minimum get in.
-                    if (m_List.Keys[0].CompareTo(key) > 0)
+                    // Keys[currentCount - 1] is the largest key, the one removed after the insert.
+                    if (m_List.Keys[currentCount - 1].CompareTo(key) > 0)
                     {
                         this.m_List.Add(key, value);
                         //删除大记录
@@ -193,7 +192,7 @@ namespace FensaVo.Base.Collection
                 }
                 else //保留小聚录
                 {
-                    if (m_List.Keys[0].CompareTo(key) > 0)
+                    if (m_List.Keys[currentCount - 1].CompareTo(key) > 0)
                     {
                         this.m_List.Add(key, value);
                         //删除大记录

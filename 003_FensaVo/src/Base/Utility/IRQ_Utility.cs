@@ -108,7 +108,7 @@ namespace FensaVo.Base.Utility
             foreach (string item in subdirs)
             {
                 string temppath = item.Replace(s, "");
-                string tt = temppath.TrimStart(new char[1]{'\\'});
+                string tt = temppath.TrimStart(new char[1]{Path.DirectorySeparatorChar});
                 CheckDirectory(Path.Combine(t, tt));
             }
 
@@ -117,7 +117,7 @@ namespace FensaVo.Base.Utility
             foreach (string item in files)
             {
                 string temppath = item.Replace(s, "");
-                string tt = temppath.TrimStart(new char[1] { '\\' });
+                string tt = temppath.TrimStart(new char[1] { Path.DirectorySeparatorChar });
                 File.Copy(item, Path.Combine(t, tt),true);
             }
            
