@@ -9,6 +9,12 @@ namespace FensaVo.Tests
 {
     public class CacheTests
     {
+        static CacheTests()
+        {
+            // the caches sweep on timer threads, which must not wait behind the other tests
+            ThreadPool.SetMinThreads(32, 32);
+        }
+
         /// <summary>Waits until the list holds count items, or five seconds.</summary>
         private static void WaitFor<T>(List<T> list, int count)
         {
@@ -46,7 +52,7 @@ namespace FensaVo.Tests
             cache.Set("a", (object)"A", TimeSpan.FromMilliseconds(400));
             cache.Set("b", (object)"B", TimeSpan.FromMilliseconds(400));
             cache.Set("c", "C");
-            Thread.Sleep(1000);
+            Thread.Sleep(1500);
             Assert.Null(cache.Get("a"));
             Assert.Null(cache.Get("b"));
             Assert.Equal("C", cache.Get("c"));
