@@ -99,7 +99,7 @@ namespace ENetNet
         unsafe void FreePacketBuf(_ENetPacket* p)
         {
             
-            p->freeCallback = 0;
+            p->freeCallback = null;
 
             // 把数据空间放回m_PacketBuf,以便再次使用
             IntPtr pp = new IntPtr(p->data);
