@@ -106,6 +106,7 @@ namespace FensaVo.Tests
             sb.Clear();
             IRQ_Utility.Xml_WriteEle(sb, "item", "id", "1&2");
             Assert.Equal("<item id=\"1&amp;2\" />", sb.ToString());
+            Assert.Equal("a=\"1&lt;2\"", IRQ_Utility.Xml_WriteAttrSB("a", "1<2"));
             var sw = new StringWriter();
             IRQ_Utility.Xml_WriteEle(sw, "item", "id", "x");
             Assert.Equal("<item id=\"x\" />", sw.ToString());
