@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using FensaVo.Common.IO.SharedMemory;
 
 namespace FensaVo.Driver
 {
@@ -25,14 +26,12 @@ namespace FensaVo.Driver
 
         internal static ushort ReadUShort(Stream stream)
         {
-            byte[] b = ReadExact(stream, 2);
-            return (ushort)(b[0] | (b[1] << 8));
+            return Utility.ReadUInt16(stream);
         }
 
         internal static int ReadInt32(Stream stream)
         {
-            byte[] b = ReadExact(stream, 4);
-            return b[0] | (b[1] << 8) | (b[2] << 16) | (b[3] << 24);
+            return Utility.ReadInt32(stream);
         }
 
         internal static float ReadFloat(Stream stream)

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using FensaVo.Common.IO.SharedMemory;
 
 namespace FensaVo.Driver
 {
@@ -71,10 +72,10 @@ namespace FensaVo.Driver
 
         private static bool Send(ushort cmd, params int[] args)
         {
-            byte[] data = new byte[args.Length * 4];
-            for (int i = 0; i < args.Length; i++)
-                BitConverter.GetBytes(args[i]).CopyTo(data, i * 4);
-            return Send(cmd, data);
+            var data = new MemoryStream(args.Length * 4);
+            foreach (int arg in args)
+                Utility.WriteInt32(arg, data);
+            return Send(cmd, data.ToArray());
         }
 
         /// <summary>
@@ -83,8 +84,8 @@ namespace FensaVo.Driver
         private static bool Send(ushort cmd, byte[] args)
         {
             var ms = new MemoryStream(4 + args.Length);
-            ms.Write(BitConverter.GetBytes(cmd), 0, 2);
-            ms.Write(BitConverter.GetBytes((ushort)args.Length), 0, 2);
+            Utility.WriteUInt16(cmd, ms);
+            Utility.WriteUInt16((ushort)args.Length, ms);
             ms.Write(args, 0, args.Length);
             m_Stream.Write(ms.GetBuffer(), 0, (int)ms.Length);
 
