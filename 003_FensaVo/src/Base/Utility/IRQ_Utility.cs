@@ -107,7 +107,7 @@ namespace FensaVo.Base.Utility
 
             foreach (string item in subdirs)
             {
-                string temppath = item.Replace(s, "");
+                string temppath = item.Substring(s.Length);
                 string tt = temppath.TrimStart(new char[1]{Path.DirectorySeparatorChar});
                 CheckDirectory(Path.Combine(t, tt));
             }
@@ -116,7 +116,7 @@ namespace FensaVo.Base.Utility
 
             foreach (string item in files)
             {
-                string temppath = item.Replace(s, "");
+                string temppath = item.Substring(s.Length);
                 string tt = temppath.TrimStart(new char[1] { Path.DirectorySeparatorChar });
                 File.Copy(item, Path.Combine(t, tt),true);
             }
@@ -1599,7 +1599,7 @@ namespace FensaVo.Base.Utility
 
             for (int i = 1; i < str.Length-1; i++)
             {
-                sb.Append('*');
+                sb.Append(maskchar);
             }
 
 
