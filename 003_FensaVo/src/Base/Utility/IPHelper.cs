@@ -70,13 +70,12 @@ namespace FensaVo.Base.Utility
         /// <returns> True if the ip is within the given subnet </returns>
         public static bool InIPRange(IPRange[] range, IPAddress ip)
         {
-            // This value is not shifted down, unlike in IsPrivateIP. RangeStart and RangeEnd are
-            // built the same way, so the comparisons stay consistent as long as both sides use
-            // this form.
+            // This value is not shifted down, unlike in IsPrivateIP: the address sits in the top
+            // 32 bits, as in RangeStart and RangeEnd, so they are compared as unsigned.
             var intIp = IPAddress.HostToNetworkOrder(ip.Address);
             foreach (var range1 in range)
             {
-                if (range1.RangeStart <= intIp && range1.RangeEnd >= intIp)
+                if ((ulong)range1.RangeStart <= (ulong)intIp && (ulong)range1.RangeEnd >= (ulong)intIp)
                 {
                     return true;
                 }
