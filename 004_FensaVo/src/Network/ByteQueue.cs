@@ -154,7 +154,7 @@ namespace FensaVo.Network
             if (writeAddr < 0)
                 return 0;
             Buffer.BlockCopy(InternalBuffer, m_ReadPosition + m_internalOffset, target.InternalBuffer, writeAddr, size);
-            target.WriteDataInOutSide(size);
+            target.WriteDataInOutSide(writeAddr, size);
             m_ReadPosition += size;
             m_Length -= size;
             CheckEmpty();
