@@ -57,7 +57,7 @@ namespace IpInfoService
                 Console.WriteLine("GET " + requestLine[1] + " -> " + body);
             }
             byte[] data = Encoding.UTF8.GetBytes(body);
-            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: application/json\r\nContent-Length: " + data.Length + "\r\nConnection: close\r\n\r\n");
+            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: application/json\r\nContent-Length: " + data.Length + "\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n");
             stream.Write(head, 0, head.Length);
             stream.Write(data, 0, data.Length);
         }
