@@ -55,9 +55,10 @@ namespace FensaVo.Tests
             Assert.False(q.Write(new byte[5], 0, 5));
             Assert.Equal(12, q.Length);
             var target = new ByteQueue(new byte[32], 8, 16, false);
+            Assert.True(target.Write(new byte[] { 1, 2, 3 }, 0, 3));
             Assert.Equal(6, q.CopyTo(target, 6));
-            Assert.Equal(8 + 6, target.WritePosition_Abs);
-            Assert.Equal(new byte[] { 0, 0, 0, 0, 7, 8 }, target.ReadBytes(6));
+            Assert.Equal(8 + 9, target.WritePosition_Abs);
+            Assert.Equal(new byte[] { 1, 2, 3, 0, 0, 0, 0, 7, 8 }, target.ReadBytes(9));
             q.Dispose();
         }
 

@@ -80,7 +80,7 @@ namespace FensaVo.Tests
             Assert.Equal("a b", IRQ_Utility.CheckSQLString("a|b"));
             Assert.True(IRQ_Utility.IsEmail("a.b@example.com"));
             Assert.False(IRQ_Utility.IsEmail("not-an-address"));
-            Assert.Equal("a***e@example.com", IRQ_Utility.str_Mask("abcde@example.com", "@", "*"));
+            Assert.Equal("a###e@example.com", IRQ_Utility.str_Mask("abcde@example.com", "@", "#"));
             Assert.Equal("a", IRQ_Utility.str_Mask("a", "@", "*"));
             Assert.Equal("中", IRQ_Utility.Quoted_printable_ToString("=E4=B8=AD", Encoding.UTF8));
             Assert.Throws<ArgumentNullException>(() => IRQ_Utility.Quoted_printable_ToString("", Encoding.UTF8));
@@ -124,6 +124,19 @@ namespace FensaVo.Tests
             IRQ_Utility.CopyDir(src, dst);
             Assert.Equal("A", File.ReadAllText(Path.Combine(dst, "a.txt")));
             Assert.Equal("B", File.ReadAllText(Path.Combine(dst, "sub", "b.txt")));
+            string cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(root);
+            try
+            {
+                Directory.CreateDirectory(Path.Combine("data", "metadata"));
+                File.WriteAllText(Path.Combine("data", "metadata", "olddata.csv"), "C");
+                IRQ_Utility.CopyDir("data", "backup");
+                Assert.Equal("C", File.ReadAllText(Path.Combine("backup", "metadata", "olddata.csv")));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+            }
             Directory.Delete(root, true);
         }
 
@@ -188,6 +201,8 @@ namespace FensaVo.Tests
             Assert.False(IPHelper.InIPRange(ranges, IPAddress.Parse("172.16.5.255")));
             Assert.True(IPHelper.InIPRange(ranges, IPAddress.Parse("8.8.8.8")));
             Assert.False(IPHelper.InIPRange(ranges, IPAddress.Parse("8.8.8.9")));
+            Assert.True(IPHelper.InIPRange("100.0.0.0-200.0.0.0", IPAddress.Parse("150.0.0.1")));
+            Assert.False(IPHelper.InIPRange("100.0.0.0-200.0.0.0", IPAddress.Parse("200.0.0.1")));
         }
 
         [Fact]
