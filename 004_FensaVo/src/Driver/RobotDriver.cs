@@ -84,9 +84,7 @@ namespace FensaVo.Driver
         private static bool Send(ushort cmd, byte[] args)
         {
             var ms = new MemoryStream(4 + args.Length);
-            Utility.WriteUInt16(cmd, ms);
-            Utility.WriteUInt16((ushort)args.Length, ms);
-            ms.Write(args, 0, args.Length);
+            new IRQ_Request(cmd, args).WriteToStream(ms);
             m_Stream.Write(ms.GetBuffer(), 0, (int)ms.Length);
 
             CommandResponse cr;
