@@ -15,6 +15,9 @@ namespace FensaVo.Tests
             Assert.Equal(6, StringHelper.GetLength("ab中文"));
             Assert.Equal("ab中  ", StringHelper.GetPreStr("ab中", 6));
             Assert.Equal("ab中", StringHelper.GetPreStr("ab中文字", 4));
+            // a wide character that ends exactly at len stays, one that passes it goes
+            Assert.Equal("a中", StringHelper.GetPreStr("a中", 3));
+            Assert.Equal("ab ", StringHelper.GetPreStr("ab中", 3));
             string after = null;
             Assert.Equal("a", StringHelper.MutiSubString("a中", 2, ref after));
             Assert.Equal("中", after);

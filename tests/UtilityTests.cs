@@ -83,6 +83,7 @@ namespace FensaVo.Tests
             Assert.Equal("a###e@example.com", IRQ_Utility.str_Mask("abcde@example.com", "@", "#"));
             Assert.Equal("a", IRQ_Utility.str_Mask("a", "@", "*"));
             Assert.Equal("中", IRQ_Utility.Quoted_printable_ToString("=E4=B8=AD", Encoding.UTF8));
+            Assert.Equal("ab 中cd", IRQ_Utility.Quoted_printable_ToString("ab=20=E4=B8=ADcd", Encoding.UTF8));
             Assert.Throws<ArgumentNullException>(() => IRQ_Utility.Quoted_printable_ToString("", Encoding.UTF8));
         }
 
@@ -148,6 +149,9 @@ namespace FensaVo.Tests
             Assert.Equal(EncodingType.ANSI, IRQ_Utility.GetEncoding(new byte[] { 0x41, 0x42, 0x43 }, 0));
             var ms = new MemoryStream(new byte[] { 0xef, 0xbb, 0xbf, 0x41 });
             Assert.Equal(EncodingType.UTF8, IRQ_Utility.GetEncoding(ms));
+            Assert.Equal(0, ms.Position);
+            ms = new MemoryStream(new byte[] { 0x41, 0x42, 0x43, 0x44 });
+            Assert.Equal(EncodingType.ANSI, IRQ_Utility.GetEncoding(ms));
             Assert.Equal(0, ms.Position);
         }
 
@@ -216,6 +220,18 @@ namespace FensaVo.Tests
             Assert.Equal(b.Offset, ByteBuffer.Get().Offset);
             ByteBuffer.Free(b);
             ByteBuffer.Free(a);
+
+            // with every slice taken, Get waits until another caller frees one
+            var taken = new List<ArraySegment<byte>>();
+            for (int i = 0; i < 1024; i++)
+                taken.Add(ByteBuffer.Get());
+            var waiting = System.Threading.Tasks.Task.Run(() => ByteBuffer.Get());
+            Assert.False(waiting.Wait(200));
+            ByteBuffer.Free(taken[0]);
+            Assert.True(waiting.Wait(5000));
+            Assert.Equal(taken[0].Offset, waiting.Result.Offset);
+            taken[0] = waiting.Result;
+            taken.ForEach(ByteBuffer.Free);
         }
     }
 }

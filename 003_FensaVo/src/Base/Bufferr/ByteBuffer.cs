@@ -35,11 +35,11 @@ namespace FensaVo.Base.Bufferr
             int index = 0;
             lock (locker)
             {
-                // An empty stack blocks inside the lock, so Free cannot take the lock to push a
-                // slot back.
-                if (m_Index.Count == 0)
+                // An empty stack waits on the lock itself, which lets it go until Free pushes a
+                // slot back and pulses.
+                while (m_Index.Count == 0)
                 {
-                    m_wait.WaitOne();
+                    Monitor.Wait(locker);
                 }
                 index = m_Index.Pop();
             }
@@ -52,7 +52,7 @@ namespace FensaVo.Base.Bufferr
                 // The slot number comes from the offset, so only segments returned by Get map back
                 // correctly; freeing one twice pushes the same slot twice.
                 m_Index.Push(buf.Offset / SIZE);
-                m_wait.Set();
+                Monitor.Pulse(locker);
             }
         }
         public static void Dispose()

@@ -28,8 +28,8 @@ namespace FensaVo.Base.IO
                 src = StringHelper.MutiSubString(src, len, ref after);
                 if (StringHelper.GetLength(src) < len)
                 {
-                    // After cutting, at most one space is added, even if the result is narrower by
-                    // more.
+                    // A cut result is narrower only when a wide character went past len, so one
+                    // space fills it.
                     src += " ";
                 }
             }
@@ -96,20 +96,13 @@ namespace FensaVo.Base.IO
                 //如果计算的长度超过需要截取的长度
                 if (ByteCount >= aLength)
                 {
-                    // Whether the stopping character is kept depends on the parity of the source
-                    // length and of the narrow-character count. Example: for "a中" with aLength 2,
-                    // the width reaches 3 at 中 after one narrow character, so the result is "a"
-                    // and afterStr is "中".
-                    if (result % 2 == 0)
+                    // The stopping character is kept when it ends exactly at aLength and
+                    // dropped when it goes past it. Example: for "a中" with aLength 2, the width
+                    // reaches 3 at 中, so the result is "a" and afterStr is "中"; with aLength 3
+                    // the result is "a中".
+                    if (ByteCount > aLength)
                     {
-                        if (npos % 2 == 0)
-                        {
-                            result = ri + 1;
-                        }
-                        else
-                        {
-                            result = ri;
-                        }
+                        result = ri;
                     }
                     else
                     {

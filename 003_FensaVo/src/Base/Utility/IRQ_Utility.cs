@@ -151,16 +151,21 @@ namespace FensaVo.Base.Utility
 
             List<byte> strbyte = new List<byte>();
 
-            foreach (string item in split)
+            for (int i = 0; i < split.Length; i++)
             {
+                string item = split[i];
                 byte temp = 0;
-                if (byte.TryParse(item, System.Globalization.NumberStyles.HexNumber, null, out temp))
+                // 每个 "=" 之后的两个字符是一个字节的十六进制，其后是普通文字
+                if (i > 0 && item.Length >= 2 && byte.TryParse(item.Substring(0, 2), System.Globalization.NumberStyles.HexNumber, null, out temp))
                 {
                     strbyte.Add(temp);
+                    item = item.Substring(2);
                 }
-                else
+                if (item.Length > 0)
                 {
-                    commonstring += item;
+                    // 文字之前攒下的字节先解码，保持原来的顺序
+                    commonstring += encoding.GetString(strbyte.ToArray()) + item;
+                    strbyte.Clear();
                 }
             }
 
@@ -177,6 +182,7 @@ namespace FensaVo.Base.Utility
         /// <returns></returns>
         public static EncodingType GetEncoding(MemoryStream ms)
         {
+           long start = ms.Position;
            int nAnsi= ms.ReadByte();
            int nUnicode = ms.ReadByte();
            int nUtf8 = ms.ReadByte();
@@ -193,6 +199,7 @@ namespace FensaVo.Base.Utility
             }
             else
             {
+                ms.Position = start;
                 return EncodingType.ANSI;
             }
         }
@@ -230,12 +237,12 @@ namespace FensaVo.Base.Utility
 
             if (chinese)
             {
-                return string.Format((ts.Hours * 60 + ts.Minutes).ToString() + "分" + ts.Seconds.ToString() + "秒");
+                return string.Format(((int)ts.TotalMinutes).ToString() + "分" + ts.Seconds.ToString() + "秒");
 
             }
             else
             {
-                return string.Format((ts.Hours * 60 + ts.Minutes).ToString()+"m"+ts.Seconds.ToString()+"s");
+                return string.Format(((int)ts.TotalMinutes).ToString()+"m"+ts.Seconds.ToString()+"s");
             }
              
         }
@@ -268,7 +275,7 @@ namespace FensaVo.Base.Utility
 
         public static string ListToString<T>(T[] lst,int index,int size,string sp)
         {
-            if (lst.Length == 0)
+            if (lst.Length == 0 || size <= 0)
             {
                 return string.Empty;
             }
@@ -1043,7 +1050,7 @@ namespace FensaVo.Base.Utility
 
                     string exe = Process.GetCurrentProcess().MainModule.FileName;
 
-                    Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe) });
+                    Process.Start(new ProcessStartInfo(exe, arg) { WorkingDirectory = Path.GetDirectoryName(exe) });
 
                     Process.GetCurrentProcess().Kill();
 
@@ -1416,7 +1423,7 @@ namespace FensaVo.Base.Utility
 
              if (!parsedr)
              {
-                 parsedr = DateTime.TryParseExact(datetimeStr, "yyyy.MM.dd hh:mm:ss", null, System.Globalization.DateTimeStyles.None, out dt);
+                 parsedr = DateTime.TryParseExact(datetimeStr, "yyyy.MM.dd HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out dt);
              }
 
              if (!parsedr)
@@ -1456,7 +1463,7 @@ namespace FensaVo.Base.Utility
 
         public static bool IsEmail(string email)
         {
-            string express = "\\w+([-+.]\\w+)*@\\w+([-.]\\w+)*\\.\\w+([-.]\\w+)*";
+            string express = "^\\w+([-+.]\\w+)*@\\w+([-.]\\w+)*\\.\\w+([-.]\\w+)*$";
 
             Regex regex = new Regex(express);
 
@@ -1593,6 +1600,11 @@ namespace FensaVo.Base.Utility
                 str = s.Substring(0, pos);
             }
             
+            if (str.Length == 0)
+            {
+                return s;
+            }
+
             StringBuilder sb = new StringBuilder();
 
             sb.Append(str[0]);
