@@ -39,7 +39,10 @@ namespace FensaVo.Tests
             string file = Path.Combine(TestHelper.TempDir(), "app.cfg");
             GlobalConfig.Clear();
             GlobalConfig.SetConfig<int>("port", 9000);
+            GlobalConfig.SetConfig<bool>("enabled", true);
             GlobalConfig.SetConfig<string>("url", "http://host/a?b=c");
+            GlobalConfig.SetConfig<string>("flag", "True");
+            Assert.Null(GlobalConfig.GetConfig<string>("unset", null));
             GlobalConfig.DebugMode = true;
             GlobalConfig.Save(file);
             GlobalConfig.DebugMode = false;
@@ -50,14 +53,37 @@ namespace FensaVo.Tests
             Assert.True(GlobalConfig.DebugMode);
             Assert.False(GlobalConfig.DevMode);
             Assert.Equal("utf-8", GlobalConfig.TxtEncoding.WebName);
-            Assert.Equal("9000", GlobalConfig.GetConfig("port"));
+            Assert.Equal(9000, GlobalConfig.GetConfig<int>("port"));
+            Assert.True(GlobalConfig.GetConfig<bool>("enabled"));
             Assert.Equal("http://host/a?b=c", GlobalConfig.GetStrCfg("url"));
+            Assert.Equal("True", GlobalConfig.GetStrCfg("flag"));
+            Assert.Equal("", GlobalConfig.GetStrCfg("unset"));
             Assert.Equal(5, GlobalConfig.GetConfig<int>("retries"));
             Assert.Equal(1.5f, GlobalConfig.GetConfig<float>("ratio"));
             Assert.Null(GlobalConfig.GetConfig("stale"));
             Assert.Null(GlobalConfig.GetConfig("comment"));
             GlobalConfig.DebugMode = false;
             GlobalConfig.Clear();
+        }
+
+        [Fact]
+        public void SaveThenLoad_InANonUtf8Encoding()
+        {
+            string file = Path.Combine(TestHelper.TempDir(), "gb.cfg");
+            GlobalConfig.Clear();
+            GlobalConfig.TxtEncoding = Encoding.GetEncoding("gb2312");
+            try
+            {
+                GlobalConfig.SetConfig<string>("name", "机器人");
+                GlobalConfig.Save(file);
+                GlobalConfig.Load(file);
+                Assert.Equal("机器人", GlobalConfig.GetStrCfg("name"));
+            }
+            finally
+            {
+                GlobalConfig.TxtEncoding = Encoding.UTF8;
+                GlobalConfig.Clear();
+            }
         }
 
         [Fact]
@@ -87,8 +113,15 @@ namespace FensaVo.Tests
             string reported = null;
             log.OnError += (level, msg, detail) => reported = level + "|" + msg + "|" + detail.Split('\n')[0].Trim();
             log.RaiseErrorReport(NetErrorLevel.Error, "boom", new InvalidOperationException("bad"));
+            var other = new IRQLog();
+            string otherFile = Path.Combine(Path.GetDirectoryName(file), "other.log");
+            other.Start(otherFile);
             log.Frush();
             log.Close();
+            // closing one log leaves the others writing
+            other.Log("still here");
+            other.Close();
+            Assert.Contains("|I|other|still here|", File.ReadAllText(otherFile, Encoding.UTF8));
 
             Assert.Equal("Error|boom|System.InvalidOperationException: bad", reported);
             string text = File.ReadAllText(file, Encoding.UTF8);

@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.OleDb;
 using System.Data.SqlClient;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace FensaVo
@@ -73,6 +74,7 @@ namespace FensaVo
         public static void Save(string file)
         {
             // The file is overwritten, not appended to, and written in TxtEncoding.
+            lock (locker)
             using (StreamWriter Stm = new StreamWriter(file, false, TxtEncoding))
             {
                 //保存系统环境编码字符集
@@ -84,14 +86,18 @@ namespace FensaVo
                 Stm.WriteLine("[object]");
                 foreach (KeyValuePair<string, object> kp in m_cfgs)
                 {
-                    // A null value in m_cfgs throws here, since ToString() is called on it.
-                    Stm.WriteLine(kp.Key + " = " + kp.Value.ToString());
+                    // int, float and string values go to their own sections below, so Load gives
+                    // them back with their type. A null value is written as an empty one.
+                    if (!(kp.Value is int || kp.Value is float || kp.Value is string))
+                        Stm.WriteLine(kp.Key + " = " + kp.Value);
                 }
                 Stm.WriteLine("[int]");
                 foreach (KeyValuePair<string, int> kp in m_cfgs_int)
                 {
                     Stm.WriteLine(kp.Key + " = " + kp.Value.ToString());
                 }
+                foreach (KeyValuePair<string, object> kp in m_cfgs.Where(p => p.Value is int))
+                    Stm.WriteLine(kp.Key + " = " + kp.Value);
                 Stm.WriteLine("[float]");
                 foreach (KeyValuePair<string, float> kp in m_cfgs_float)
                 {
@@ -99,11 +105,15 @@ namespace FensaVo
                     // comma-decimal culture may not parse back under another.
                     Stm.WriteLine(kp.Key + " = " + kp.Value.ToString());
                 }
+                foreach (KeyValuePair<string, object> kp in m_cfgs.Where(p => p.Value is float))
+                    Stm.WriteLine(kp.Key + " = " + kp.Value);
                 Stm.WriteLine("[string]");
                 foreach (KeyValuePair<string, string> kp in m_cfgs_str)
                 {
                     Stm.WriteLine(kp.Key + " = " + kp.Value.ToString());
                 }
+                foreach (KeyValuePair<string, object> kp in m_cfgs.Where(p => p.Value is string))
+                    Stm.WriteLine(kp.Key + " = " + kp.Value);
             }
 
         }
@@ -112,9 +122,9 @@ namespace FensaVo
             // Clear runs first, so a missing or malformed file leaves the configuration emptied
             // rather than unchanged.
             Clear();
-            // The file is always read as UTF-8, whatever Encoding line it holds; that line only
-            // changes TxtEncoding for later saves and other text work.
-            using (StreamReader Stm = new StreamReader(file, Encoding.UTF8))
+            // The file is read in TxtEncoding, the encoding Save writes; its Encoding line then
+            // sets TxtEncoding for later saves and other text work.
+            using (StreamReader Stm = new StreamReader(file, TxtEncoding))
             {
                 ValueDataType vdt = ValueDataType._object;
                 while (!Stm.EndOfStream)
@@ -168,16 +178,21 @@ namespace FensaVo
                             switch (vdt)
                             {
                                 case ValueDataType._object:
-                                    // The [object] section is read back as strings, so a value
-                                    // saved from any type returns as its ToString() text, and the
-                                    // cast in GetConfig<T> then fails for non-string T.
-                                    SetConfig<string>(key, value);
+                                    // Save puts ints, floats and strings in their own sections,
+                                    // so True or False here is a saved bool; other values are
+                                    // read back as their ToString() text.
+                                    bool b;
+                                    if (bool.TryParse(value, out b))
+                                        SetConfig<bool>(key, b);
+                                    else
+                                        SetConfig<string>(key, value);
                                     break;
                                 case ValueDataType._int:
                                     // Every SetConfig<T> call in this switch stores into m_cfgs;
                                     // the int, float and string dictionaries are only ever cleared
                                     // and written out by Save, never filled here, so after a
-                                    // reload all four sections end up in the object dictionary.
+                                    // reload all four sections end up in the object dictionary,
+                                    // each value with its section's type.
                                     SetConfig<int>(key, int.Parse(value));
                                     break;
                                 case ValueDataType._float:

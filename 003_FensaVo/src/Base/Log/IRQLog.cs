@@ -121,7 +121,7 @@ namespace FensaVo.Base.Log
                 m_Log.Info("------------------Dev Log------------------");
                 m_Log.Info(msg);
                 m_Log.Info("Buffer:");
-                m_Log.Info(buf);
+                m_Log.Info(string.Join(",", buf));
             }
         }
 
@@ -161,7 +161,7 @@ namespace FensaVo.Base.Log
             if (m_Log == null)
                 return;
 
-            m_Log.Info(msg, buf);
+            m_Log.Info(msg + ",data:" + string.Join(",", buf));
         }
 
         public void Log(string msg, Byte[] buf, int offset, int size)
@@ -193,11 +193,11 @@ namespace FensaVo.Base.Log
 
             if (warning)
             {
-                m_Log.Warn(msg, buf);
+                m_Log.Warn(msg + ",data:" + string.Join(",", buf));
             }
             else
             {
-                m_Log.Info(msg, buf);
+                m_Log.Info(msg + ",data:" + string.Join(",", buf));
             }
         }
 
@@ -206,7 +206,9 @@ namespace FensaVo.Base.Log
             if (m_Log != null)
             {
                 m_Log.Factory.Flush();
-                m_Log.Factory.Dispose();
+                // Only this log's own file target leaves the shared configuration, so the other
+                // started logs go on writing.
+                m_logCfg.RemoveTarget(m_Log.Name);
                 this.m_Start = false;
             }
         }
