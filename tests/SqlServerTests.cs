@@ -70,6 +70,25 @@ namespace FensaVo.Tests
             Assert.Equal(1, db.Execute("DELETE FROM Server_Sys_CfgInfo WHERE Cfg_Name = @name", new { name = "dapper.key" }));
             Assert.Empty(db.Query<Cfg>("SELECT Cfg_Name, Cfg_Value FROM Server_Sys_CfgInfo WHERE Cfg_Name = @name", new { name = "dapper.key" }));
             Assert.Throws<SqlException>(() => db.Execute("SELECT nothing FROM NoSuchTable", null));
+            // a failed call leaves the connection closed for the next one
+            Assert.Throws<SqlException>(() => db.Query<Cfg>("SELECT nothing FROM NoSuchTable", null));
+            Assert.Empty(db.Query<Cfg>("SELECT Cfg_Name, Cfg_Value FROM Server_Sys_CfgInfo WHERE Cfg_Name = @name", new { name = "dapper.key" }));
+        }
+
+        [Fact]
+        public void DBManager_InATransaction_UsesItsOpenConnection()
+        {
+            IDbConnection conn = DapperHelper.OpenConnection(m_Conn, "sqlserver");
+            var db = new DBManager(conn);
+            using (IDbTransaction trans = conn.BeginTransaction())
+            {
+                Assert.Equal(1, db.Execute("INSERT INTO Server_Sys_CfgInfo (Cfg_Name, Cfg_Value) VALUES (@name, @value)", new { name = "trans.key", value = "v" }, trans, null, null));
+                Assert.Single(db.Query<Cfg>("SELECT Cfg_Name, Cfg_Value FROM Server_Sys_CfgInfo WHERE Cfg_Name = @name", new { name = "trans.key" }, true, trans, null, null));
+                trans.Rollback();
+            }
+            Assert.Equal(ConnectionState.Open, conn.State);
+            conn.Close();
+            Assert.Empty(db.Query<Cfg>("SELECT Cfg_Name, Cfg_Value FROM Server_Sys_CfgInfo WHERE Cfg_Name = @name", new { name = "trans.key" }));
         }
 
         [Fact]
@@ -120,9 +139,22 @@ namespace FensaVo.Tests
 
             store.Remove(rest[0]);
             var dumped = new List<MailInfo>();
-            store.Dump(true, dumped.Add);
+            // mail queued while the dump runs is not part of it and stays queued
+            store.Dump(true, m => { dumped.Add(m); store.Add(Mail("late@example.com", when)); });
             Assert.Equal(new[] { rest[1].To }, dumped.Select(m => m.To));
+            Assert.Equal("late@example.com", store.Get().To);
             Assert.Null(store.Get());
+        }
+
+        [Fact]
+        public void SqlDbMailInfoStore_Get_ReleasesItsConnections_AndReportsAFailure()
+        {
+            // with a pool of two, every empty Get must give both its connections back
+            var store = new SqlDbMailInfoStore(m_Conn.Replace("Pooling=false", "Max Pool Size=2;Connect Timeout=3"));
+            for (int i = 0; i < 4; i++)
+                Assert.Null(store.Get());
+            var down = new SqlDbMailInfoStore("Data Source=127.0.0.1," + TestHelper.FreePort() + ";User ID=sa;Password=x;Pooling=false;Connect Timeout=3");
+            Assert.Throws<SqlException>(() => down.Get());
         }
     }
 }

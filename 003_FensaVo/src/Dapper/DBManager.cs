@@ -5,14 +5,16 @@ using System;
 namespace Dapper
 {
     /// <summary>
-    /// Wraps Dapper calls on one connection, opening it before each call and closing it after. The
-    /// caller owns the connection; this class only opens and closes it, never disposes it.
+    /// Wraps Dapper calls on one connection, opening it before each call and closing it after,
+    /// also when the call throws. A call given a transaction runs on its already open connection
+    /// and leaves it open. The caller owns the connection; this class only opens and closes it,
+    /// never disposes it.
     /// </summary>
     public class DBManager
     {
         /// <summary>
-        /// Each call opens this connection, so it has to be closed when a call starts, and calls on
-        /// one instance must not overlap.
+        /// Each call without a transaction opens this connection, so it has to be closed when such
+        /// a call starts, and calls on one instance must not overlap.
         /// </summary>
         public System.Data.IDbConnection connection = null;
 
@@ -39,13 +41,18 @@ namespace Dapper
         {
 
             connection.Open();
+            try
+            {
+                // If param is a list of objects, Dapper runs the command once per element and
+                // returns the summed count.
+                int result = SqlMapper.Execute(connection, sql, param);
 
-            // If param is a list of objects, Dapper runs the command once per element and returns
-            // the summed count.
-            int result = SqlMapper.Execute(connection, sql, param);
-            connection.Close();
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                connection.Close();
+            }
         }
 
         /// <summary>
@@ -57,12 +64,20 @@ namespace Dapper
         /// <param name="commandType">Is it a stored proc or a batch?</param>
         public int Execute(string sql, object param, System.Data.IDbTransaction transaction, int? commandTimeout, System.Data.CommandType? commandType)
         {
-            connection.Open();
+            // A transaction's connection is already open and stays open for its owner.
+            if (transaction == null)
+                connection.Open();
+            try
+            {
+                int result = SqlMapper.Execute(connection, sql, param, transaction, commandTimeout, commandType);
 
-            int result = SqlMapper.Execute(connection, sql, param, transaction, commandTimeout, commandType);
-            connection.Close();
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                if (transaction == null)
+                    connection.Close();
+            }
         }
 
         /// <summary>
@@ -72,11 +87,17 @@ namespace Dapper
         public System.Collections.Generic.IEnumerable<T> Query<T>(string sql, object param)
         {
             connection.Open();
-            // Dapper buffers by default, so all rows are in memory before Close runs.
-            System.Collections.Generic.IEnumerable<T> result = SqlMapper.Query<T>(connection, sql, param);
-            connection.Close();
+            try
+            {
+                // Dapper buffers by default, so all rows are in memory before Close runs.
+                System.Collections.Generic.IEnumerable<T> result = SqlMapper.Query<T>(connection, sql, param);
 
-            return result;
+                return result;
+            }
+            finally
+            {
+                connection.Close();
+            }
         }
 
         /// <summary>
@@ -91,15 +112,21 @@ namespace Dapper
         /// <returns>A sequence of data of <typeparamref name="T"/></returns>
         public System.Collections.Generic.IEnumerable<T> Query<T>(string sql, object param, bool buffered, System.Data.IDbTransaction transaction, int? commandTimeout, System.Data.CommandType? commandType)
         {
-            connection.Open();
+            if (transaction == null)
+                connection.Open();
+            try
+            {
+                System.Collections.Generic.IEnumerable<T> result = SqlMapper.Query<T>(connection, sql, param, transaction, buffered, commandTimeout, commandType);
 
-            System.Collections.Generic.IEnumerable<T> result = SqlMapper.Query<T>(connection, sql, param, transaction, buffered, commandTimeout, commandType);
-
-            // Close runs before the caller enumerates the result, so the rows must already be read
-            // by then; with buffered false they are not.
-            connection.Close();
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                // Close runs before the caller enumerates the result, so the rows must already be
+                // read by then; with buffered false they are not.
+                if (transaction == null)
+                    connection.Close();
+            }
         }
 
         /// <summary>
@@ -123,15 +150,21 @@ namespace Dapper
         {
 
 
-            connection.Open();
+            if (transaction == null)
+                connection.Open();
+            try
+            {
+                // splitOn names the column where the second type's fields begin; map runs once per
+                // row to join the two objects.
+                System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
 
-            // splitOn names the column where the second type's fields begin; map runs once per row
-            // to join the two objects.
-            System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
-
-            connection.Close();
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                if (transaction == null)
+                    connection.Close();
+            }
         }
 
         /// <summary>
@@ -153,14 +186,21 @@ namespace Dapper
             string sql, Func<TFirst, TSecond, TThird, TReturn> map, object param, System.Data.IDbTransaction transaction, bool buffered, string splitOn, int? commandTimeout, System.Data.CommandType? commandType)
         {
 
-            connection.Open();
+            if (transaction == null)
+                connection.Open();
+            try
+            {
+                // With three types, splitOn lists two split columns separated by commas, for
+                // example "Id,Id".
+                System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TThird, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
 
-            // With three types, splitOn lists two split columns separated by commas, for example
-            // "Id,Id".
-            System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TThird, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
-            connection.Close();
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                if (transaction == null)
+                    connection.Close();
+            }
         }
 
         /// <summary>
@@ -184,13 +224,20 @@ namespace Dapper
             string sql, Func<TFirst, TSecond, TThird, TFourth, TReturn> map, object param, System.Data.IDbTransaction transaction, bool buffered, string splitOn, int? commandTimeout, System.Data.CommandType? commandType)
         {
 
-            connection.Open();
+            if (transaction == null)
+                connection.Open();
+            try
+            {
+                // With four types, splitOn lists three split columns separated by commas.
+                System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TThird, TFourth, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
 
-            // With four types, splitOn lists three split columns separated by commas.
-            System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TThird, TFourth, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
-            connection.Close();
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                if (transaction == null)
+                    connection.Close();
+            }
         }
     }
 }

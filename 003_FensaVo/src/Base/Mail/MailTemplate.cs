@@ -88,40 +88,40 @@ namespace FensaVo.Base.Mail
 
                     string emailserver = getitem(str, "emailserver:");
                     // An empty value leaves the property unchanged. When a key appears again with
-                    // a value, the later line wins.
-                    if (!string.IsNullOrEmpty(emailserver))
+                    // a value, the later line wins. Inside the body, lines are text, not keys.
+                    if (!getBody && !string.IsNullOrEmpty(emailserver))
                     {
                         model.EmailServer = emailserver;
                     }
                     string port = getitem(str, "Port:");
-                    if (!string.IsNullOrEmpty(port))
+                    if (!getBody && !string.IsNullOrEmpty(port))
                     {
                         // int.Parse throws FormatException for a non-numeric port, which aborts
                         // the whole load.
                         model.Port = int.Parse(port);
                     }
                     string from = getitem(str, "From:");
-                    if (!string.IsNullOrEmpty(from))
+                    if (!getBody && !string.IsNullOrEmpty(from))
                     {
                         model.From = from;
                     }
                     string to = getitem(str, "To:");
-                    if (!string.IsNullOrEmpty(to))
+                    if (!getBody && !string.IsNullOrEmpty(to))
                     {
                         model.To = to;
                     }
                     string pwd = getitem(str, "Pwd:");
-                    if (!string.IsNullOrEmpty(pwd))
+                    if (!getBody && !string.IsNullOrEmpty(pwd))
                     {
                         model.Pwd = pwd;
                     }
                     string fromdisp = getitem(str, "FromDisp:");
-                    if (!string.IsNullOrEmpty(fromdisp))
+                    if (!getBody && !string.IsNullOrEmpty(fromdisp))
                     {
                         model.FromDisp = fromdisp;
                     }
                     string subject = getitem(str, "Subject:");
-                    if (!string.IsNullOrEmpty(subject))
+                    if (!getBody && !string.IsNullOrEmpty(subject))
                     {
                         model.Subject = subject;
                     }

@@ -44,8 +44,8 @@ namespace FensaVo.Base.Mail
 
         /// <summary>
         /// Takes the first row of the queue, deletes it by its id inside a transaction and returns
-        /// it. Returns null when the queue is empty, and also when any step throws, because the
-        /// exception is swallowed after the rollback.
+        /// it. Returns null when the queue is empty; when a step throws, the transaction is rolled
+        /// back and the exception passed on.
         /// </summary>
         public MailInfo Get()
         {
@@ -104,12 +104,14 @@ namespace FensaVo.Base.Mail
                         });
 
                         // Commit comes before the return, so a returned MailInfo always means its
-                        // row has been deleted.
-                        trans.Commit();
+                        // row has been deleted. The transaction's connection is closed with it.
+                        SqlHelper.EndTrans(trans, true, true);
                         //返回查询的结果
                         return info;
                     }
                 }
+                // Nothing to take: end the empty transaction and close its connection.
+                SqlHelper.EndTrans(trans, false, true);
             }
             catch
             {
@@ -117,8 +119,9 @@ namespace FensaVo.Base.Mail
                 {
                     // Rolling back undoes the delete. A row that failed to be taken therefore
                     // stays in the queue for the next call.
-                    trans.Rollback();
+                    SqlHelper.EndTrans(trans, false, true);
                 }
+                throw;
             }
             finally
             {
@@ -129,8 +132,7 @@ namespace FensaVo.Base.Mail
                     reader.Close();
                 }
             }
-            // Reached when the table has no rows, when Read returns false, or after an exception
-            // has been rolled back.
+            // Reached when the table has no rows or when Read returns false.
             return null;
         }
 
@@ -155,6 +157,7 @@ namespace FensaVo.Base.Mail
         public void Dump(Boolean remove,Action<MailInfo> cb)
         {
             string sql = "select id,mailfrom,mailto,fromdispname,senddate,subject,body,server,port,username,userpwd from MailSendQueue";
+            long maxId = 0;
             SqlDataReader reader = SqlHelper.ExecuteReader(m_connstr, CommandType.Text, sql, new SqlParameter[0]);
             try
             {
@@ -163,6 +166,7 @@ namespace FensaVo.Base.Mail
                     while (reader.Read())
                     {
                         long id = Convert.ToInt64(reader["id"]);
+                        maxId = Math.Max(maxId, id);
                         string from = Convert.ToString(reader["mailfrom"]);
                         string to = Convert.ToString(reader["mailto"]);
                         string fromdispname = Convert.ToString(reader["fromdispname"]);
@@ -203,12 +207,14 @@ namespace FensaVo.Base.Mail
                     reader.Close();
                 }
             }
-            // The delete runs only after the reader is closed. It removes every row in the table,
-            // not just the rows handed to cb.
+            // The delete runs only after the reader is closed. It removes the rows up to the
+            // largest id handed to cb, so mail queued meanwhile stays for the next call.
             if (remove)//清除队列
             {
-                sql = "DELETE FROM MailSendQueue";
-                SqlHelper.ExecuteNonQuery(m_connstr, CommandType.Text, sql, new SqlParameter[0]);
+                sql = "DELETE FROM MailSendQueue Where Id<=@id";
+                SqlParameter pid = new SqlParameter("id", SqlDbType.BigInt);
+                pid.Value = maxId;
+                SqlHelper.ExecuteNonQuery(m_connstr, CommandType.Text, sql, new SqlParameter[] { pid });
             }
         }
 
