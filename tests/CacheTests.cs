@@ -49,6 +49,8 @@ namespace FensaVo.Tests
         public void LRUCache_EntryExpires_RemoveAndClose()
         {
             var cache = new LRUCache(50, TimeSpan.FromMilliseconds(600));
+            // an entry that never expires, ahead of the ones that do
+            cache.Set("k", "K");
             cache.Set("a", (object)"A", TimeSpan.FromMilliseconds(400));
             cache.Set("b", (object)"B", TimeSpan.FromMilliseconds(400));
             cache.Set("c", "C");
@@ -56,6 +58,7 @@ namespace FensaVo.Tests
             Assert.Null(cache.Get("a"));
             Assert.Null(cache.Get("b"));
             Assert.Equal("C", cache.Get("c"));
+            Assert.Equal("K", cache.Get("k"));
             cache.Remove("c");
             Assert.Null(cache.Get("c"));
             cache.Set("a", "A");
@@ -106,6 +109,14 @@ namespace FensaVo.Tests
                 cache.AddCache("x", 4);
                 cache.Clear();
                 Assert.Null(cache.GetCache("x"));
+
+                // the expiry callback may put a fresh value under the same key
+                var renewed = new List<string>();
+                cache.AddCache("again", 5, TimeSpan.FromMilliseconds(50), (key, value) => { lock (renewed) renewed.Add(key); cache.AddCache(key, 6); });
+                WaitFor(renewed, 1);
+                Thread.Sleep(200);
+                lock (renewed) Assert.Single(renewed);
+                Assert.Equal(6, cache.GetCache("again"));
             }
         }
     }

@@ -53,6 +53,20 @@ namespace FensaVo.Tests
             Assert.Equal(new[] { 1, 2, 3 }, Keys(list));
             Assert.False(list.Add(4, "4", out removed));
             Assert.Equal("3", list[2]);
+            Assert.False(list.Add(2, "2"));
+        }
+
+        [Fact]
+        public void MaxCountSortedList_DuplicateBelowMaxCount_IsRefused()
+        {
+            foreach (bool storeMax in new[] { true, false })
+            {
+                var list = new MaxCountSortedList<int, string>(3, storeMax);
+                Assert.True(list.Add(1, "1"));
+                Assert.True(list.Add(5, "5"));
+                Assert.False(list.Add(1, "x"));
+                Assert.Equal(new[] { 1, 5 }, Keys(list));
+            }
         }
 
         [Fact]

@@ -62,9 +62,9 @@ namespace FensaVo.Base.Cache
 
         public void Set(string key, object value)
         {
-            // Cache.Add leaves an existing entry under the same key in place. With no absolute
-            // time and a zero sliding span, the item only leaves under memory pressure.
-            m_Context.Cache.Add(key,
+            // Cache.Insert replaces an existing entry under the same key. With no absolute time and
+            // a zero sliding span, the item only leaves under memory pressure.
+            m_Context.Cache.Insert(key,
                 value,
                 null,
                 DateTime.MaxValue,
@@ -92,7 +92,7 @@ namespace FensaVo.Base.Cache
         public void Set(string key, object value, TimeSpan delAfter)
         {
             // The item is removed once delAfter passes without it being read.
-            m_Context.Cache.Add(key,
+            m_Context.Cache.Insert(key,
     value,
     null,
     System.Web.Caching.Cache.NoAbsoluteExpiration,

@@ -122,14 +122,14 @@ namespace FensaVo.Base.Cache
                 foreach (string s in delete)
                 {
                     CacheObject co = m_Cache[s];
+                    m_Cache.Remove(s);
                     if (co.ExpireCallback != null)
                     {
                         // The callback runs on the timer thread while the lock is held, so other
-                        // callers wait until it returns. A value the callback re-adds under the
-                        // same key is removed by the next line.
+                        // callers wait until it returns. The entry is already gone, so the
+                        // callback may add a fresh value under the same key.
                         co.ExpireCallback(s, co.Value);
                     }
-                    m_Cache.Remove(s);
                 }
             }
             

@@ -39,8 +39,8 @@ namespace FensaVo.Base.Cache
             List<string> removeKeys = new List<string>(128);
             lock (m_locker)
             {
-                // The scan stops at the first entry that has not expired, so entries behind it are
-                // checked only once every entry ahead of it has gone.
+                // Entries carry their own lifetimes, so every entry is checked: one that has not
+                // expired may sit ahead of one that has.
                 for (var node = m_Dict.List.First; node != null; node = node.Next)
                 {
                     // An entry stored with TimeSpan.MaxValue never meets this test, so the timer
@@ -49,8 +49,6 @@ namespace FensaVo.Base.Cache
                     // 1 second.
                     if (nowTime - node.Value.Value.TimeStamp >= node.Value.Value.LiveTime)
                         removeKeys.Add(node.Value.Key);
-                    else
-                        break;
                 }
                 foreach (var key in removeKeys)
                 {
@@ -217,8 +215,7 @@ namespace FensaVo.Base.Cache
                     m_Dict.Remove(key);
                     // Handlers run on a timer thread while m_locker is held. A handler that waits
                     // on another thread which needs this cache will deadlock.
-                    if (eq != null)
-                        eq(new KeyValuePair<TKey, TValue>(key, g.Value));
+                    eq?.Invoke(new KeyValuePair<TKey, TValue>(key, g.Value));
                 }
             }
         }

@@ -73,10 +73,7 @@ namespace FensaVo.Base.Cache
                     m_Dict.Remove(key);
                     // Handlers run while m_locker is held, so a handler that waits on another
                     // thread that uses this cache can deadlock.
-                    if (er != null)
-                    { 
-                        er(new KeyValuePair<TKey,TValue>(key,value.Value));
-                    }
+                    er?.Invoke(new KeyValuePair<TKey,TValue>(key,value.Value));
                 }
             }
 

@@ -62,9 +62,12 @@ namespace FensaVo.Base.Collection
             {
                 return;
             }
-            foreach (var x in this.m_List.Values)
+            lock (locker)
             {
-                foo(x);
+                foreach (var x in this.m_List.Values)
+                {
+                    foo(x);
+                }
             }
         }
         /// <summary>
@@ -86,9 +89,9 @@ namespace FensaVo.Base.Collection
             {
                 currentCount = this.m_List.Count;
 
-                // Below MaxCount any key is inserted, but a key that is already present makes
-                // SortedList.Add throw.
-                if (currentCount < this.MaxCount)//没有达到数量
+                // Below MaxCount any new key is inserted; a key that is already present falls
+                // through and is refused as on a full list.
+                if (currentCount < this.MaxCount && !this.m_List.ContainsKey(key))//没有达到数量
                 {
                     this.m_List.Add(key, value);
                     return true;
@@ -114,14 +117,13 @@ namespace FensaVo.Base.Collection
                             return true;
                         }
                     }
-                    // A key no larger than the current minimum, or one already present, is refused
-                    // when the list is full.
+                    // A key no larger than the current minimum, or one already present, is refused.
                     return false;
                 }
                 else //保留小聚录
                 {
                     // Keys[currentCount - 1] is the largest key, the one removed after the insert.
-                    if (m_List.Keys[currentCount - 1].CompareTo(key) > 0)
+                    if (m_List.Keys[currentCount - 1].CompareTo(key) > 0 && !this.m_List.ContainsKey(key))
                     {
                         this.m_List.Add(key, value);
                         //删除大记录
@@ -160,7 +162,7 @@ namespace FensaVo.Base.Collection
             {
                 currentCount = this.m_List.Count;
 
-                if (currentCount < this.MaxCount)//没有达到数量
+                if (currentCount < this.MaxCount && !this.m_List.ContainsKey(key))//没有达到数量
                 {
                     this.m_List.Add(key, value);
                     // Removed false with default key and value means nothing was evicted.
@@ -192,7 +194,7 @@ namespace FensaVo.Base.Collection
                 }
                 else //保留小聚录
                 {
-                    if (m_List.Keys[currentCount - 1].CompareTo(key) > 0)
+                    if (m_List.Keys[currentCount - 1].CompareTo(key) > 0 && !this.m_List.ContainsKey(key))
                     {
                         this.m_List.Add(key, value);
                         //删除大记录
@@ -215,7 +217,10 @@ namespace FensaVo.Base.Collection
         }
         public void Clear()
         {
-            this.m_List.Clear();
+            lock (locker)
+            {
+                this.m_List.Clear();
+            }
         }
         object locker = new object();
 
