@@ -170,6 +170,8 @@ namespace FensaVo.Tests
         {
             Get("cache.ashx?key=color&value=blue");
             Assert.Equal("blue", Get("cache.ashx?key=color").Content.ReadAsStringAsync().Result);
+            Get("cache.ashx?key=color&value=red");
+            Assert.Equal("red", Get("cache.ashx?key=color").Content.ReadAsStringAsync().Result);
         }
 
         [Fact]
@@ -205,6 +207,25 @@ namespace FensaVo.Tests
             Assert.True(errorSeen.WaitOne(20000), "error");
             Assert.IsType<DownloadException>(error);
             Assert.Equal("short", ((DownloadException)error).DownloadInfo.Name);
+
+            // a server that closes before the announced length is reached
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            listener.AcceptSocketAsync().ContinueWith(t =>
+            {
+                using (var s = t.Result)
+                {
+                    s.Receive(new byte[4096]);
+                    s.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 500\r\n\r\n" + new string('x', 150)));
+                }
+            });
+            errorSeen.Reset();
+            error = null;
+            new HttpDownload().BeginDownload(new[] { new DownloadInfo("cut", "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/f", Path.Combine(dir, "cut.txt")) },
+                null, null, null, e => { error = e; errorSeen.Set(); });
+            Assert.True(errorSeen.WaitOne(20000), "cut error");
+            Assert.Equal("cut", ((DownloadException)error).DownloadInfo.Name);
+            listener.Stop();
         }
 
         [Fact]

@@ -131,7 +131,11 @@ namespace FensaVo.Base.Download
             try
             {
                 var rsp = m_Client.EndGetResponse(ir);
-                if (m_Cancel) return;
+                if (m_Cancel)
+                {
+                    rsp.Close();
+                    return;
+                }
 
                 if (rsp != null)
                 {
@@ -144,6 +148,7 @@ namespace FensaVo.Base.Download
                     // reported through the error callback.
                     if (di.TotalBytes < 100)
                     {
+                        rsp.Close();
                         throw new WebException("文件不存在或者长度不对");
                     }
 
@@ -184,6 +189,11 @@ namespace FensaVo.Base.Download
             }
             catch (Exception err)
             {
+                try
+                {
+                    di.Stream.Close();
+                }
+                catch (Exception) { }
                 if (m_OnError != null)
                 {
                     m_OnError(new DownloadException(di,
@@ -207,8 +217,12 @@ namespace FensaVo.Base.Download
             try
             {
                 // EndRead returns 0 at end of stream; if that happens before TotalBytes is
-                // reached, the chain keeps issuing reads.
+                // reached, the body came short and the download fails.
                 int dataLength = di.Stream.EndRead(ir);
+                if (dataLength == 0)
+                {
+                    throw new EndOfStreamException("连接在收完之前已关闭");
+                }
 
                 di.ReadBytes += dataLength;
 
@@ -224,7 +238,7 @@ namespace FensaVo.Base.Download
                 }
 
                 // Completion is detected only by an exact match with the announced length; a
-                // longer or shorter body never finishes.
+                // longer body never finishes.
                 if (di.ReadBytes == di.TotalBytes)
                 {
                     lock (locker)
@@ -257,6 +271,11 @@ namespace FensaVo.Base.Download
             }
             catch (Exception err)
             {
+                try
+                {
+                    di.Stream.Close();
+                }
+                catch (Exception) { }
                 if (m_OnError != null)
                 {
                     m_OnError(new DownloadException(di,

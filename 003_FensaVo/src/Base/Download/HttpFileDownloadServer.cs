@@ -17,6 +17,7 @@ namespace FensaVo.Base.Download
         private AutoResetEvent m_Wait = new AutoResetEvent(false);
 
         private bool m_Success = false;
+        private bool m_Counted = false;
         /// <summary>
         /// These throttle settings are static and shared by all instances. A new request therefore
         /// changes the pause for downloads that are already running.
@@ -88,15 +89,11 @@ namespace FensaVo.Base.Download
             {
                 m_Wait.Close();
                 
-                // The count only rises once the file stream is open, so this guard keeps a failure
-                // before that point from taking it below zero.
-                if (InDownloadCount > 0)
+                // The count only rises once the file stream is open, so only a request that counted
+                // itself in takes itself out.
+                if (m_Counted)
                 {
                     Interlocked.Decrement(ref InDownloadCount);
-                }
-                else
-                {
-                    InDownloadCount = 0;
                 }
             }
 
@@ -131,6 +128,11 @@ namespace FensaVo.Base.Download
 
                 FileInfo file_info = new FileInfo(file);
                 long size = file_info.Length;
+                if (startPos < 0)
+                {
+                    // "bytes=-500" asks for the last 500 bytes.
+                    startPos = Math.Max(0, size + startPos);
+                }
 
                 context.Response.StatusCode = 206;
                 context.Response.ContentType = "application/octet-stream";
@@ -165,6 +167,7 @@ namespace FensaVo.Base.Download
         private void SendFile(HttpContext context, Stream stream, long startPos)
         {
             Interlocked.Increment(ref InDownloadCount);
+            m_Counted = true;
             
             try
             {
@@ -176,6 +179,7 @@ namespace FensaVo.Base.Download
             }
             catch
             {
+                stream.Close();
                 m_Wait.Set();
             }
         }

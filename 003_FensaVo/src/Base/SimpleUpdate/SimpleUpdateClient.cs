@@ -90,6 +90,7 @@ namespace FensaVo.Base.SimpleUpdate
         /// </summary>
         public void Download(bool sync)
         {
+            m_DownloadCount = 0;
             //检查下载地址的合法性
             foreach (string updateurl in m_UpdateUrls)
             {
@@ -137,9 +138,7 @@ namespace FensaVo.Base.SimpleUpdate
             {
                 string fn = e.UserState as string;
 
-                Interlocked.Increment(ref m_DownloadCount);
-
-                if (m_DownloadCount == m_UpdateUrls.Length)
+                if (Interlocked.Increment(ref m_DownloadCount) == m_UpdateUrls.Length)
                 {
                     if (this.OnDownloadComplete != null)
                         this.OnDownloadComplete(this, EventArgs.Empty);
@@ -167,7 +166,8 @@ namespace FensaVo.Base.SimpleUpdate
                 }
                 catch (Exception e)
                 {
-                    m_Log.Log("删除" + UPDATERESULTFILE + "失败!", e);
+                    if (m_Log != null)
+                        m_Log.Log("删除" + UPDATERESULTFILE + "失败!", e);
                     throw;
                 }
             }
@@ -194,7 +194,7 @@ namespace FensaVo.Base.SimpleUpdate
             }
             else
             {
-                exargs = "/s  /ufile {0} /udata {1} /updatefiles {2} /exefiles {3}";
+                exargs = "/s  /ufile {0} /udata \"{1}\" /updatefiles {2} /exefiles {3}";
             }
 
             string allupdatexe = string.Empty;

@@ -72,7 +72,8 @@ namespace FensaVo.Base.SimpleUpdate
                 }
                 catch (Exception e)
                 {
-                    m_Log.Log("删除" + UPDATERESULTFILE + "失败!", e);
+                    if (m_Log != null)
+                        m_Log.Log("删除" + UPDATERESULTFILE + "失败!", e);
                     throw;
                 }
             }
@@ -93,7 +94,7 @@ namespace FensaVo.Base.SimpleUpdate
             }
             else
             {
-                exargs = "/S /manifest \"{0}\" /userdata {1}";
+                exargs = "/S /manifest \"{0}\" /userdata \"{1}\"";
                 exargs = String.Format(exargs, UPDATEMANIFESTFILE, m_UserData);
             }
 
