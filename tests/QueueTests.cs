@@ -78,6 +78,7 @@ namespace FensaVo.Tests
             Assert.Throws<ArgumentOutOfRangeException>(() => q.CopyTo(new ByteQueue(8, false), 5));
             Assert.Equal(7, q.ReadInt32());
             q.Write((ushort)9);
+            Assert.Throws<ArgumentOutOfRangeException>(() => q.ReadInt32());
             Assert.Throws<ArgumentOutOfRangeException>(() => q.ReadBytes2(new byte[4], 0));
             q.Dispose();
         }
@@ -110,6 +111,24 @@ namespace FensaVo.Tests
                 var wrapped = q.Dequeue();
                 Assert.Equal(3, wrapped.CmdID);
                 Assert.Equal(6, wrapped.Args.Length);
+                Assert.Equal(default(IRQ_Request), q.Dequeue());
+            }
+        }
+
+        [Fact]
+        public void MapViewQueue_WrapKeepsTheUnreadRequests_AndRefusesToOverwriteThem()
+        {
+            using (var view = MappedView(64))
+            {
+                var q = new MapViewQueue(view, 40);
+                q.Enqueue(new IRQ_Request(1, new byte[8]));    // 18..30
+                q.Enqueue(new IRQ_Request(2, new byte[] { 5 })); // 30..35
+                Assert.Equal(1, q.Dequeue().CmdID);
+                // 2 is still unread when the writer goes back to the head
+                q.Enqueue(new IRQ_Request(3, new byte[2]));    // 18..24
+                Assert.Throws<FileMapIOException>(() => q.Enqueue(new IRQ_Request(4, new byte[2])));
+                Assert.Equal(2, q.Dequeue().CmdID);
+                Assert.Equal(3, q.Dequeue().CmdID);
                 Assert.Equal(default(IRQ_Request), q.Dequeue());
             }
         }

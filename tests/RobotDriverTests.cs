@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -102,9 +104,65 @@ namespace FensaVo.Tests
                     cr = CommandResponse.GetResponse(client.GetStream());
                     Assert.Equal(103, cr.CmdID);
                     Assert.Equal("梯子 ok", cr.Arg);
+
+                    // one read holds a reply and the start of the next, whose rest comes later
+                    byte[] two = Reply(3, BitConverter.GetBytes(5));
+                    byte[] next = Reply(3, BitConverter.GetBytes(6));
+                    host.Write(two, 0, two.Length);
+                    host.Write(next, 0, 6);
+                    Thread.Sleep(100);
+                    Assert.Equal(5, CommandResponse.GetResponse(client.GetStream()).Arg);
+                    host.Write(next, 6, next.Length - 6);
+                    Assert.Equal(6, CommandResponse.GetResponse(client.GetStream()).Arg);
+
+                    // a reply without parameters
+                    byte[] hello = Reply(9998, new byte[0]);
+                    host.Write(hello, 0, hello.Length);
+                    Assert.Equal(9998, CommandResponse.GetResponse(client.GetStream()).CmdID);
+
+                    // a reply longer than one read
+                    string text = new string('梯', 300);
+                    byte[] big = Reply(103, StringArg(text));
+                    host.Write(big, 0, big.Length);
+                    do
+                    {
+                        cr = CommandResponse.GetResponse(client.GetStream());
+                    } while (cr.CmdID == 0);
+                    Assert.Equal(text, cr.Arg);
                 }
             }
             listener.Stop();
+        }
+
+        [Fact]
+        public void TcpComm_MessagesSentInARowAllArrive_AClosedClientLeaves()
+        {
+            var server = new TcpComm();
+            int port = TestHelper.FreePort();
+            Assert.Equal(0, server.Start("127.0.0.1:" + port));
+            var client = new TcpComm();
+            Assert.Equal(0, client.Connect("127.0.0.1:" + port));
+            for (int i = 0; i < 100 && server.GetClients().Length == 0; i++)
+                Thread.Sleep(50);
+            // sent back to back: they queue behind the send in flight and arrive several to a read
+            for (int i = 0; i < 50; i++)
+                client.Broadcast("msg " + i);
+            var got = new List<string>();
+            for (int i = 0; i < 200 && got.Count < 50; i++)
+            {
+                string msg = server.GetMsgAsString();
+                if (msg == "")
+                    Thread.Sleep(25);
+                else
+                    got.Add(msg);
+            }
+            Assert.Equal(Enumerable.Range(0, 50).Select(i => "msg " + i), got);
+
+            client.Close();
+            for (int i = 0; i < 100 && server.GetClients().Length > 0; i++)
+                Thread.Sleep(50);
+            Assert.Empty(server.GetClients());
+            server.Close();
         }
 
         [Fact]

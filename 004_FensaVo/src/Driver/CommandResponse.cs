@@ -28,6 +28,9 @@ namespace FensaVo.Driver {
 		{
 			if (ns.CanRead)
 			{
+				// 新数据接在还没解析的数据之后，解析从上次读到的位置开始
+				LastWritePos = (int)ms.Position;
+				ms.Position = LastWritePos + RemainLen;
 				do
 				{
 					byte[] buf = BufferPool.GetBytes();
@@ -35,6 +38,10 @@ namespace FensaVo.Driver {
 					try
 					{
 						recvCount = ns.Read(buf, 0, 512);
+						if (recvCount == 0)
+						{
+							throw new EndOfStreamException();
+						}
 					}
 					catch (Exception e)
 					{
@@ -42,7 +49,6 @@ namespace FensaVo.Driver {
 						Thread.Sleep(500);
 						Process.GetCurrentProcess().Kill();
 					}
-					LastWritePos = (int)ms.Position;
 					ms.Write(buf, 0, recvCount);
 					RemainLen += recvCount;
 					BufferPool.Release(buf);
@@ -74,7 +80,7 @@ namespace FensaVo.Driver {
 			}
 
 			int remainParamLen = 0;
-			if (RemainLen > 2)
+			if (RemainLen >= 2)
 			{
 				remainParamLen = IRQ_BinaryRW.ReadUShort(ms);
 				RemainLen -= 2;
@@ -169,6 +175,9 @@ namespace FensaVo.Driver {
 			}
 			else
 			{
+				// 参数还没收全：退回参数长度，下次收到后再读
+				ms.Position -= 2;
+				RemainLen += 2;
 				return Empty;
 			}
 

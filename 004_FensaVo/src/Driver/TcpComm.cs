@@ -97,7 +97,7 @@ namespace FensaVo.Driver
                 //IP:Port
                 if (a.Length < 2)
                 {
-                    throw new ArgumentException("args", "args参数必须是IP:端口");
+                    throw new ArgumentException("args参数必须是IP:端口", "args");
                 }
                 var ip_port = args.Split(new char[] { ':' });
                 var ip = ip_port[0];
@@ -107,7 +107,7 @@ namespace FensaVo.Driver
                 bool ok = System.Net.IPAddress.TryParse(ip, out ipAd);
                 ok = ok && int.TryParse(ip_port[1], out port);
                 if (!ok)
-                    throw new ArgumentException("args", "args参数必须是IP:端口");
+                    throw new ArgumentException("args参数必须是IP:端口", "args");
 
                 m_listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse(ip), port);
                 m_listener.Start();
@@ -136,7 +136,7 @@ namespace FensaVo.Driver
                 //IP:Port
                 if (a.Length < 2)
                 {
-                    throw new ArgumentException("args", "args参数必须是IP:端口");
+                    throw new ArgumentException("args参数必须是IP:端口", "args");
                 }
                 var ip_port = args.Split(new char[] { ':' });
                 var ip = ip_port[0];
@@ -146,14 +146,22 @@ namespace FensaVo.Driver
                 bool ok = System.Net.IPAddress.TryParse(ip, out ipAd);
                 ok = ok && int.TryParse(ip_port[1], out port);
                 if (!ok)
-                    throw new ArgumentException("args", "args参数必须是IP:端口");
+                    throw new ArgumentException("args参数必须是IP:端口", "args");
                 if (m_client != null)
                 {
-                    throw new ArgumentException("m_Client", "m_Client已经与另一个端口相连");
+                    throw new ArgumentException("m_Client已经与另一个端口相连", "m_Client");
                 }
 
                 var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                socket.Connect(ipAd, port);
+                try
+                {
+                    socket.Connect(ipAd, port);
+                }
+                catch
+                {
+                    socket.Close();
+                    throw;
+                }
                 m_client = new TcpCommClient(socket, 1);
                 m_IsServer = false;
                 m_client.SendError += new EventHandler(tc_SendError);
@@ -179,6 +187,13 @@ namespace FensaVo.Driver
             if (m_listener != null)
             {
                 m_listener.Stop();
+                lock (m_Clients)
+                {
+                    foreach (var tc in m_Clients.ToArray())
+                    {
+                        tc.TcpSocket.Close();
+                    }
+                }
             }
             if (m_client != null)
             {
@@ -288,7 +303,10 @@ namespace FensaVo.Driver
         /// </summary>
         public ICommClient[] GetClients()
         {
-            return m_Clients.ToArray();
+            lock (m_Clients)
+            {
+                return m_Clients.ToArray();
+            }
         }
         /// <summary>
         /// 获取一个客户端
@@ -296,7 +314,10 @@ namespace FensaVo.Driver
         /// <param name="id">客户端的ID</param>
         public ICommClient GetClient(int id)
         {
-            return m_Clients.Find(o => { return o.Id == id; });
+            lock (m_Clients)
+            {
+                return m_Clients.Find(o => { return o.Id == id; });
+            }
         }
         /// <summary>
         /// 移除一个客户端
@@ -304,7 +325,10 @@ namespace FensaVo.Driver
         /// <param name="client">客户端</param>
         public void RemoveClient(ICommClient client)
         {
-            m_Clients.Remove(client as TcpCommClient);
+            lock (m_Clients)
+            {
+                m_Clients.Remove(client as TcpCommClient);
+            }
         }
         /// <summary>
         /// 移除一个客户端
@@ -312,11 +336,14 @@ namespace FensaVo.Driver
         /// <param name="id">客户端的ID</param>
         public void RemoveClient(int id)
         {
-            for (int i = 0; i < m_Clients.Count; i++)
+            lock (m_Clients)
             {
-                if (m_Clients[i].Id == id)
+                for (int i = 0; i < m_Clients.Count; i++)
                 {
-                    m_Clients.RemoveAt(i);
+                    if (m_Clients[i].Id == id)
+                    {
+                        m_Clients.RemoveAt(i);
+                    }
                 }
             }
         }
@@ -337,10 +364,13 @@ namespace FensaVo.Driver
                 var tc = new TcpCommClient(client, m_Id);
                 tc.SendError += new EventHandler(tc_SendError);
 
-                m_listener.BeginAcceptSocket(new AsyncCallback(EndAccept), null);
+                // Added before the first receive, so a client that fails at once is removed for
+                // good.
+                lock (m_Clients)
+                {
+                    m_Clients.Add(tc);
+                }
                 tc.TcpSocket.BeginReceive(tc.RecvBuffer, 0, tc.RecvBuffer.Length, SocketFlags.None, new AsyncCallback(EndReceive), tc);
-
-                m_Clients.Add(tc);
             }
             catch
             {
@@ -353,6 +383,13 @@ namespace FensaVo.Driver
                     catch { }
                 }
             }
+            // One failed connection does not stop the server: the next accept is posted either way.
+            // Only a stopped listener refuses it.
+            try
+            {
+                m_listener.BeginAcceptSocket(new AsyncCallback(EndAccept), null);
+            }
+            catch { }
         }
 
         /// <summary>
@@ -385,8 +422,7 @@ namespace FensaVo.Driver
             TcpCommClient tc = ir.AsyncState as TcpCommClient;
             try
             {
-                var buf = tc.EndRecv(ir);
-                if (buf != null)
+                foreach (var buf in tc.EndRecv(ir))
                 {
                     RecvMsg(tc,buf);
                 }
@@ -567,6 +603,10 @@ namespace FensaVo.Driver
             private BinaryReader m_Reader = null;
             internal object Tag;
             private Queue<byte[]> m_sendQueue = new Queue<byte[]>();
+            /// <summary>
+            /// 有一次发送尚未完成，新的消息进入队列等待
+            /// </summary>
+            private bool m_Sending = false;
             private int m_Id;
             #endregion
 
@@ -598,8 +638,9 @@ namespace FensaVo.Driver
             /// 结束异步接收的方法
             /// </summary>
             /// <param name="ir"></param>
-            internal byte[] EndRecv(IAsyncResult ir)
+            internal List<byte[]> EndRecv(IAsyncResult ir)
             {
+                var msgs = new List<byte[]>();
                 var bytesRead = TcpSocket.EndReceive(ir);
                 if (bytesRead > 0)
                 {
@@ -608,26 +649,28 @@ namespace FensaVo.Driver
                         RecvQueue.Write(RecvBuffer, 0, bytesRead);
                     }
                     const int headerSize = 4;
-                    if (RecvQueue.Length < headerSize)
+                    // 一次收到的数据可能含有多条完整的消息，全部取出
+                    while (RecvQueue.Length >= headerSize)
                     {
-                        return null;
-                    }
-                    var length = RecvQueue.PeekInt32(0);
-                    if (length < 0)
-                    {
-                        throw new InvalidDataException("消息长度无效");
-                    }
+                        var length = RecvQueue.PeekInt32(0);
+                        if (length < 0)
+                        {
+                            throw new InvalidDataException("消息长度无效");
+                        }
 
-                    if ((long)length + headerSize <= RecvQueue.Length)
-                    {
+                        if ((long)length + headerSize > RecvQueue.Length)
+                        {
+                            break;
+                        }
                         RecvQueue.SkipBytes(headerSize);
 
                         var buf = RecvQueue.ReadBytes(length);
-                        return buf;
+                        msgs.Add(buf);
                     }
-                    return null;
+                    return msgs;
                 }
-                return null;
+                // 对方已关闭连接
+                throw new SocketException((int)SocketError.ConnectionReset);
             }
             internal void Send(byte[] buf)
             {
@@ -641,8 +684,9 @@ namespace FensaVo.Driver
                     var b = BitConverter.GetBytes(buf.Length);
                     Array.Copy(b, b2, b.Length);
                     Array.Copy(buf, 0, b2, 4, buf.Length);
-                    if (m_sendQueue.Count == 0)
+                    if (!m_Sending)
                     {
+                        m_Sending = true;
                         try
                         {
                             var ss = new SendState(b2, 0);
@@ -684,7 +728,11 @@ namespace FensaVo.Driver
                             {
                                 var buf = m_sendQueue.Dequeue();
                                 var ss = new SendState(buf, 0);
-                                TcpSocket.BeginSend(buf, 0, buf.Length, SocketFlags.None, new AsyncCallback(EndSend), buf);
+                                TcpSocket.BeginSend(buf, 0, buf.Length, SocketFlags.None, new AsyncCallback(EndSend), ss);
+                            }
+                            else
+                            {
+                                m_Sending = false;
                             }
                         }
                     }

@@ -571,8 +571,8 @@ namespace FensaVo.Network
 
         public unsafe ushort ReadUShort()
         {
-            if (Length == 0)
-                throw new ArgumentOutOfRangeException("byteQueue的长度已经为0");
+            if (Length < sizeof(ushort))
+                throw new ArgumentOutOfRangeException("byteQueue的长度已经不够" + sizeof(ushort).ToString());
             EnsureBuffer();
             int readSize = ReadBytes(m_buffer, 0, sizeof(ushort));
 
@@ -583,8 +583,8 @@ namespace FensaVo.Network
 
         public unsafe float ReadFloat()
         {
-            if (Length == 0)
-                throw new ArgumentOutOfRangeException("byteQueue的长度已经为0");
+            if (Length < sizeof(float))
+                throw new ArgumentOutOfRangeException("byteQueue的长度已经不够" + sizeof(float).ToString());
             EnsureBuffer();
             int readSize = ReadBytes(m_buffer, 0, sizeof(float));
 
@@ -595,8 +595,8 @@ namespace FensaVo.Network
 
         public unsafe Int32 ReadInt32()
         {
-            if (Length == 0)
-                throw new ArgumentOutOfRangeException("byteQueue的长度已经为0");
+            if (Length < sizeof(Int32))
+                throw new ArgumentOutOfRangeException("byteQueue的长度已经不够" + sizeof(Int32).ToString());
             EnsureBuffer();
             int readSize = ReadBytes(m_buffer, 0, sizeof(Int32));
 
@@ -607,8 +607,8 @@ namespace FensaVo.Network
 
         public long ReadLong64()
         {
-            if (Length == 0)
-                throw new ArgumentOutOfRangeException("byteQueue的长度已经为0");
+            if (Length < 8)
+                throw new ArgumentOutOfRangeException("byteQueue的长度已经不够" + 8.ToString());
             EnsureBuffer();
             int readSize = ReadBytes(m_buffer, 0, 8);
 

@@ -51,7 +51,8 @@ namespace FensaVo.Common.IO.SharedMemory
         /// <returns>可用命令</returns>
         public IRQ_Request Dequeue()
         {
-            if (NeedReadFromHead)
+            // 写入已绕回开头：读完绕回前的数据（到 Head）后再从开头读
+            if (NeedReadFromHead && GetReadIndex() == GetHead())
             {
                 SetReadIndex(m_NeedReadFromHeadPostion + 1);
                 NeedReadFromHead = false;
@@ -81,11 +82,18 @@ namespace FensaVo.Common.IO.SharedMemory
         public void Enqueue(IRQ_Request irq)
         {
             var writeIndex = GetWriteIndex();
-            if (writeIndex + irq.Length + 2 > GetSize())
+            if (writeIndex + irq.Length + 2 > GetSize() && !NeedReadFromHead)
             {
                 NeedReadFromHead = true;
+                // 记下绕回前数据的结尾，读取到这里才跳回开头
+                SetHead(writeIndex);
                 SetWriteIndex(m_NeedReadFromHeadPostion + 1);
                 writeIndex = m_NeedReadFromHeadPostion + 1;
+            }
+            // 绕回后写入位置在读取位置之前，不能覆盖还没读的命令
+            if (NeedReadFromHead && writeIndex + irq.Length >= GetReadIndex())
+            {
+                throw new FileMapIOException("队列已满");
             }
 
             m_Stream.Position = writeIndex;
