@@ -108,6 +108,24 @@ namespace FensaVo.Tests
         }
 
         [Fact]
+        public unsafe void WithoutRecycling_TheCallerKeepsItsBuffer()
+        {
+            using (var server = new Server())
+            using (var client = new UDPPeer(new UDPPeerConfig { SessionPassword = 4242, RecyleBuffer = false }))
+            {
+                IntPtr handle = client.Connect("127.0.0.1", server.Port, 3000);
+                server.WaitFor(client, "connect 4242");
+                byte[] data = Encoding.UTF8.GetBytes("copy");
+                fixed (byte* buf = data)
+                    client.SendData(handle, 1, buf, data.Length, ENetPacketType.RELIABLE);
+                // the buffer is the caller's again once SendData returns
+                data[0] = (byte)'X';
+                client.Flush();
+                server.WaitFor(client, "data True copy");
+            }
+        }
+
+        [Fact]
         public void WrongPassword_IsDropped()
         {
             using (var server = new Server())

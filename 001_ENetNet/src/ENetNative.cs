@@ -272,6 +272,9 @@ namespace ENetNet
                 while (m_PacketBuf.Count > 0)
                     free(m_PacketBuf.Pop().ToPointer());
             }
+            // ENet calls the free callback no more once the host is gone
+            if (m_FreePktBufCb != null)
+                ((GCHandle)m_FreePktBufCb).Free();
         }
     }
 }

@@ -109,7 +109,7 @@ namespace ENetNet
 
         }
 
-        static ValueType m_FreePktBufCb; // 为了保证gc不回收代理而定义
+        ValueType m_FreePktBufCb; // 为了保证gc不回收代理而定义
         IntPtr m_FreeCB;
         ////////////////////////////////////////////
         // 构造函数
@@ -302,11 +302,12 @@ namespace ENetNet
             }
 
             // 创建ENET数据包
-            _ENetPacket* packet = enet_packet_create(buf,  (uint)size, (uint)type | 4u);
-            // The packet is created with flag 4, ENet's no-allocate flag, so it points at buf
-            // instead of copying it. In recycle mode the free callback pushes buf into the pool
+            _ENetPacket* packet = enet_packet_create(buf,  (uint)size, (uint)type | (m_config.RecyleBuffer ? 4u : 0u));
+            // In recycle mode the packet is created with flag 4, ENet's no-allocate flag, so it
+            // points at buf instead of copying it, and the free callback pushes buf into the pool
             // when ENet destroys the packet. So buf must be a PacketMaxSize buffer from
-            // PopPacketBuffer, and the caller must not free or reuse it after this call.
+            // PopPacketBuffer, and the caller must not free or reuse it after this call. Otherwise
+            // ENet copies buf and frees its copy itself, and buf stays the caller's.
             if (m_config.RecyleBuffer)
             {
                 packet->freeCallback = m_FreeCB.ToPointer();

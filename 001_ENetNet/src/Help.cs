@@ -34,7 +34,7 @@ namespace ENetNet
     {
         /// <summary>
         /// These equal ENet's packet flag bits, reliable 1 and unsequenced 2, and SendData passes
-        /// them straight through as flags with 4 ORed in.
+        /// them straight through as flags, with 4 ORed in in recycle mode.
         /// </summary>
         RELIABLE = 0x0001,
         UNSEQUENCED = 0x0002
