@@ -15,14 +15,12 @@ namespace FensaVo.Base.Bufferr
         private static Stack<int> m_Index;
         private static readonly int SIZE;
         private static object locker = new object();
-        private static AutoResetEvent m_wait;
         private static GCHandle m_handle;
         static ByteBuffer()
         {
             SIZE = 4096;
             m_Buffer = new byte[SIZE * 1024];
             m_Index = new Stack<int>();
-            m_wait = new AutoResetEvent(true);
             for (int i = 0; i < 1024; i++)
             {
                 m_Index.Push(i);
@@ -57,7 +55,6 @@ namespace FensaVo.Base.Bufferr
         }
         public static void Dispose()
         {
-            m_wait.Close();
             m_handle.Free();
         }
     }

@@ -79,7 +79,6 @@ namespace FensaVo.Base.IO
             int StrCount = aOrgStr.Length;
             int ByteCount = 0;
             int result = StrCount;
-            int npos = 0;
             char[] t = aOrgStr.ToCharArray();
             //遍历源字符串中的每一个字符,并计算其ASCII值
             for (int ri = 0; ri < t.Length; ri++)
@@ -91,7 +90,6 @@ namespace FensaVo.Base.IO
                 else
                 {
                     ByteCount++;
-                    npos++;
                 }
                 //如果计算的长度超过需要截取的长度
                 if (ByteCount >= aLength)
