@@ -273,8 +273,8 @@ namespace ENetNet
                     free(m_PacketBuf.Pop().ToPointer());
             }
             // ENet calls the free callback no more once the host is gone
-            if (m_FreePktBufCb != null)
-                ((GCHandle)m_FreePktBufCb).Free();
+            if (m_FreePktBufCb.IsAllocated)
+                m_FreePktBufCb.Free();
         }
     }
 }

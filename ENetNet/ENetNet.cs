@@ -102,14 +102,13 @@ namespace ENetNet
             p->freeCallback = null;
 
             // 把数据空间放回m_PacketBuf,以便再次使用
-            IntPtr pp = new IntPtr(p->data);
             // Under no-allocate the packet does not own its data, so the buffer outlives the
             // packet and goes back on the stack for PopPacketBuffer.
-            m_PacketBuf.Push(pp);
+            m_PacketBuf.Push(new IntPtr(p->data));
 
         }
 
-        ValueType m_FreePktBufCb; // 为了保证gc不回收代理而定义
+        GCHandle m_FreePktBufCb; // 为了保证gc不回收代理而定义
         IntPtr m_FreeCB;
         ////////////////////////////////////////////
         // 构造函数
@@ -134,9 +133,7 @@ namespace ENetNet
                 // the defaults is 32 × 1024 = 32768 bytes of native memory.
                 for (int i = 0; i < config.MaxClient; ++i)
                 {
-                    void* p = malloc((uint)config.PacketMaxSize);
-                    IntPtr pt = new IntPtr(p);
-                    m_PacketBuf.Push(pt);
+                    m_PacketBuf.Push(new IntPtr(malloc((uint)config.PacketMaxSize)));
 
                 }
 
@@ -145,8 +142,7 @@ namespace ENetNet
                 // taken from it. If the delegate were collected, ENet would call through a
                 // dangling pointer.
                 m_FreePktBufCb = GCHandle.Alloc(fb);
-                IntPtr fp = Marshal.GetFunctionPointerForDelegate(fb);
-                this.m_FreeCB = fp;
+                this.m_FreeCB = Marshal.GetFunctionPointerForDelegate(fb);
 
             } // endif m_config.RecyleBuffer
 
@@ -157,7 +153,7 @@ namespace ENetNet
         //////////////////////////////////////////////
         // Member Field Method
         //////////////////////////////////////////////
-        void gh()
+        void DisposeManaged()
         {
             this.Close();
         }
@@ -247,9 +243,7 @@ namespace ENetNet
                 // below never runs on an empty stack.
                 for (int i = 0; i < m_config.MaxClient; ++i)
                 {
-                    void* p = malloc((uint)m_config.PacketMaxSize);
-                    IntPtr pt = new IntPtr(p);
-                    m_PacketBuf.Push(pt);
+                    m_PacketBuf.Push(new IntPtr(malloc((uint)m_config.PacketMaxSize)));
 
                 }
             }
@@ -263,8 +257,7 @@ namespace ENetNet
         /// </summary>
         public unsafe void PushPacketBuffer(void* buf)
         {
-            IntPtr p = (IntPtr)buf;
-            m_PacketBuf.Push(p);
+            m_PacketBuf.Push((IntPtr)buf);
         }
 
         public unsafe void SendData(IntPtr peer, int channel, void* buf, int size, ENetPacketType type)
@@ -343,7 +336,7 @@ namespace ENetNet
         /// <param name="reason">[IN] 底层未处理reason</param>
         /// <param name="now">[IN] 是否立即关闭</param>
         /// <param name="wait">[IN] 未断开时是否重置连接</param>
-        public unsafe void Disconnect(IntPtr peer, int reason, [MarshalAs(UnmanagedType.U1)]bool now, [MarshalAs(UnmanagedType.U1)] bool wait)
+        public unsafe void Disconnect(IntPtr peer, int reason, bool now, bool wait)
         {
             if (peer == IntPtr.Zero)
             {
@@ -384,9 +377,7 @@ namespace ENetNet
             // port must point to writable memory, since the peer's port is written through it.
             _ENetPeer* node = (_ENetPeer*)peerHandle.ToPointer();
             *port = node->Port;
-            uint nIPv4 = node->Address;
-            string ip = new IPAddress(nIPv4).ToString();
-            return ip;
+            return new IPAddress(node->Address).ToString();
         }
 
         /// <summary>
@@ -401,10 +392,8 @@ namespace ENetNet
                 throw new ArgumentNullException("peerHandle");
             }
 
-            int connId;
             _ENetPeer* node = (_ENetPeer*)peerHandle.ToPointer();
-            connId = node->ConnectID;
-            return connId;
+            return node->ConnectID;
         }
 
         /// <summary>
@@ -419,23 +408,20 @@ namespace ENetNet
                 throw new ArgumentNullException("peerHandle");
             }
 
-            int roundTripTime;
-
             // 获取连接对象的属性
-            _ENetPeer*  node = (_ENetPeer*)peerHandle.ToPointer();
-            roundTripTime = node->RoundTripTime;
-            return roundTripTime;
+            _ENetPeer* node = (_ENetPeer*)peerHandle.ToPointer();
+            return node->RoundTripTime;
         }
 
         #region IDisposable Members
 
-        protected  virtual void Dispose ([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
 	      // Close runs only on the explicit Dispose path.
 	      if (disposing)
 	      {
             //清理托管对象
-            gh();
+            DisposeManaged();
 	      }
         }
 
