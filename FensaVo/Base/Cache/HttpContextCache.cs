@@ -41,11 +41,7 @@ namespace FensaVo.Base.Cache
 
         public object Get(string key, string key2)
         {
-            Dictionary<string, object> dict;
-
-            object tmp = m_Context.Cache.Get(key);
-
-            dict = tmp as Dictionary<string, object>;
+            Dictionary<string, object> dict = m_Context.Cache.Get(key) as Dictionary<string, object>;
 
             lock (m_locker)
             {
@@ -68,7 +64,7 @@ namespace FensaVo.Base.Cache
                 value,
                 null,
                 DateTime.MaxValue,
-                new TimeSpan(0),
+                System.Web.Caching.Cache.NoSlidingExpiration,
                 System.Web.Caching.CacheItemPriority.Normal,
                 null);
         }

@@ -211,11 +211,11 @@ namespace FensaVo.Base.Cache
                 foreach (var key in removeKeys)
                 {
                     // The value is read before Remove so the Removed handlers still receive it.
-                    var g = m_Dict[key];
+                    var removed = m_Dict[key];
                     m_Dict.Remove(key);
                     // Handlers run on a timer thread while m_locker is held. A handler that waits
                     // on another thread which needs this cache will deadlock.
-                    eq?.Invoke(new KeyValuePair<TKey, TValue>(key, g.Value));
+                    m_Removed?.Invoke(new KeyValuePair<TKey, TValue>(key, removed.Value));
                 }
             }
         }
@@ -332,15 +332,15 @@ namespace FensaVo.Base.Cache
         /// The callback runs under the lock. It may call back into this cache on the same thread
         /// because Monitor allows re-entry.
         /// </summary>
-        public void ForEach(Action<KeyValuePair<TKey, TValue>> item)
+        public void ForEach(Action<KeyValuePair<TKey, TValue>> action)
         {
-            if (item == null) return;
+            if (action == null) return;
             lock (m_locker)
             {
                 var node = m_Dict.List.First;
                 while (node != null)
                 {
-                    item(new KeyValuePair<TKey, TValue>(node.Value.Key, node.Value.Value.Value));
+                    action(new KeyValuePair<TKey, TValue>(node.Value.Key, node.Value.Value.Value));
                     node = node.Next;
                 }
             }
@@ -369,14 +369,14 @@ namespace FensaVo.Base.Cache
             System.Threading.Monitor.Exit(m_locker);
         }
 
-        private Action<KeyValuePair<TKey, TValue>> eq;
+        private Action<KeyValuePair<TKey, TValue>> m_Removed;
         public event Action<KeyValuePair<TKey, TValue>> Removed
         {
             // The add and remove accessors lock on this instance, not on m_locker.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            add { eq += value; }
+            add { m_Removed += value; }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            remove { eq -= value; }
+            remove { m_Removed -= value; }
         }
     }
 }

@@ -73,7 +73,7 @@ namespace FensaVo.Base.Cache
                     m_Dict.Remove(key);
                     // Handlers run while m_locker is held, so a handler that waits on another
                     // thread that uses this cache can deadlock.
-                    er?.Invoke(new KeyValuePair<TKey,TValue>(key,value.Value));
+                    m_Removed?.Invoke(new KeyValuePair<TKey,TValue>(key,value.Value));
                 }
             }
 
@@ -198,9 +198,9 @@ namespace FensaVo.Base.Cache
             }
         }
 
-        public void ForEach(Action<KeyValuePair<TKey, TValue>> item)
+        public void ForEach(Action<KeyValuePair<TKey, TValue>> action)
         {
-            if (item == null)
+            if (action == null)
             { 
                 return;
             }
@@ -209,21 +209,21 @@ namespace FensaVo.Base.Cache
                 var node = m_Dict.List.First;
                 while (node != null)
                 {
-                    item(new KeyValuePair<TKey, TValue>(node.Value.Key, node.Value.Value.Value));
+                    action(new KeyValuePair<TKey, TValue>(node.Value.Key, node.Value.Value.Value));
                     node = node.Next;
                 }
             }
         }
 
-        private Action<KeyValuePair<TKey, TValue>> er;
+        private Action<KeyValuePair<TKey, TValue>> m_Removed;
         public event Action<KeyValuePair<TKey, TValue>> Removed
         {
             // Synchronized locks this instance, not m_locker, so subscribing never waits on a
             // running sweep.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            add { er = er+ value; }
+            add { m_Removed += value; }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            remove { er = er- value; }
+            remove { m_Removed -= value; }
         }
         /// <param name="ms">毫秒</param>
         public bool BeginLock(int ms)

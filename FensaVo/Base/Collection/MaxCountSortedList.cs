@@ -56,17 +56,17 @@ namespace FensaVo.Base.Collection
             }
         }
 
-        public void ForEachValue(Action<V> foo)
+        public void ForEachValue(Action<V> action)
         {
-            if (foo == null)
+            if (action == null)
             {
                 return;
             }
             lock (locker)
             {
-                foreach (var x in this.m_List.Values)
+                foreach (var value in this.m_List.Values)
                 {
-                    foo(x);
+                    action(value);
                 }
             }
         }
