@@ -45,9 +45,7 @@ namespace Dapper
             {
                 // If param is a list of objects, Dapper runs the command once per element and
                 // returns the summed count.
-                int result = SqlMapper.Execute(connection, sql, param);
-
-                return result;
+                return SqlMapper.Execute(connection, sql, param);
             }
             finally
             {
@@ -69,9 +67,7 @@ namespace Dapper
                 connection.Open();
             try
             {
-                int result = SqlMapper.Execute(connection, sql, param, transaction, commandTimeout, commandType);
-
-                return result;
+                return SqlMapper.Execute(connection, sql, param, transaction, commandTimeout, commandType);
             }
             finally
             {
@@ -90,9 +86,7 @@ namespace Dapper
             try
             {
                 // Dapper buffers by default, so all rows are in memory before Close runs.
-                System.Collections.Generic.IEnumerable<T> result = SqlMapper.Query<T>(connection, sql, param);
-
-                return result;
+                return SqlMapper.Query<T>(connection, sql, param);
             }
             finally
             {
@@ -116,9 +110,7 @@ namespace Dapper
                 connection.Open();
             try
             {
-                System.Collections.Generic.IEnumerable<T> result = SqlMapper.Query<T>(connection, sql, param, transaction, buffered, commandTimeout, commandType);
-
-                return result;
+                return SqlMapper.Query<T>(connection, sql, param, transaction, buffered, commandTimeout, commandType);
             }
             finally
             {
@@ -156,9 +148,7 @@ namespace Dapper
             {
                 // splitOn names the column where the second type's fields begin; map runs once per
                 // row to join the two objects.
-                System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
-
-                return result;
+                return SqlMapper.Query<TFirst, TSecond, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
             }
             finally
             {
@@ -192,9 +182,7 @@ namespace Dapper
             {
                 // With three types, splitOn lists two split columns separated by commas, for
                 // example "Id,Id".
-                System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TThird, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
-
-                return result;
+                return SqlMapper.Query<TFirst, TSecond, TThird, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
             }
             finally
             {
@@ -229,9 +217,7 @@ namespace Dapper
             try
             {
                 // With four types, splitOn lists three split columns separated by commas.
-                System.Collections.Generic.IEnumerable<TReturn> result = SqlMapper.Query<TFirst, TSecond, TThird, TFourth, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
-
-                return result;
+                return SqlMapper.Query<TFirst, TSecond, TThird, TFourth, TReturn>(connection, sql, map, param, transaction, buffered, splitOn, commandTimeout, commandType);
             }
             finally
             {

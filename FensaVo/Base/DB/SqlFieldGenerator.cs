@@ -38,7 +38,7 @@ namespace FensaVo.Base.DB
             {
                 // Exclusion names match property names ignoring case; ignore-attributed properties
                 // are always skipped.
-                if (except != null && Array.Exists(except, new Predicate<string>(x => x.Equals(p.Name, StringComparison.OrdinalIgnoreCase))) || HasIgnoreAttr(p))
+                if (except != null && Array.Exists(except, x => x.Equals(p.Name, StringComparison.OrdinalIgnoreCase)) || HasIgnoreAttr(p))
                     continue;
                 // For properties Id and Name this yields "Id=@Id,Name=@Name".
                 sb.Append(p.Name + "=@" + p.Name);
@@ -83,7 +83,7 @@ namespace FensaVo.Base.DB
             PropertyInfo[] ps = t.GetProperties();
             foreach (PropertyInfo p in ps)
             {
-                if (except != null && Array.Exists(except, new Predicate<string>(x => x.Equals(p.Name, StringComparison.OrdinalIgnoreCase))) || HasIgnoreAttr(p))
+                if (except != null && Array.Exists(except, x => x.Equals(p.Name, StringComparison.OrdinalIgnoreCase)) || HasIgnoreAttr(p))
                     continue;
                 sb.Append(p.Name);
                 sb.Append(",");
@@ -122,7 +122,7 @@ namespace FensaVo.Base.DB
             PropertyInfo[] ps = t.GetProperties();
             foreach (PropertyInfo p in ps)
             {
-                if (except != null && Array.Exists(except, new Predicate<string>(x => x.Equals(p.Name, StringComparison.OrdinalIgnoreCase))) || HasIgnoreAttr(p))
+                if (except != null && Array.Exists(except, x => x.Equals(p.Name, StringComparison.OrdinalIgnoreCase)) || HasIgnoreAttr(p))
                     continue;
                 sb.Append("@" + p.Name);
                 sb.Append(",");

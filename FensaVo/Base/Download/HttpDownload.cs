@@ -114,7 +114,7 @@ namespace FensaVo.Base.Download
                 // Timeout applies to the synchronous GetResponse; the BeginGetResponse call below
                 // does not enforce it.
                 m_Client.Timeout = 10000;
-                IAsyncResult iar = m_Client.BeginGetResponse(new AsyncCallback(GetResponseCallback), di);
+                m_Client.BeginGetResponse(new AsyncCallback(GetResponseCallback), di);
             }
             catch (Exception err)
             {
@@ -152,9 +152,7 @@ namespace FensaVo.Base.Download
                         throw new WebException("文件不存在或者长度不对");
                     }
 
-                    Stream stream = rsp.GetResponseStream();//这个只能读取一次 
-
-                    di.Stream = stream;
+                    di.Stream = rsp.GetResponseStream();//这个只能读取一次 
 
                     SaveStream(di);
                 }

@@ -212,10 +212,10 @@ namespace FensaVo.Base.Download
                 // The tag changes whenever the file is rewritten or renamed, because it hashes the
                 // name plus the last write time down to milliseconds. A missing file yields an
                 // empty tag.
-                string tmp1 = Path.GetFileName(file)
+                string tagSource = Path.GetFileName(file)
                     + new FileInfo(file).LastWriteTime.ToString("yyyyMMddHHmmssfff");
 
-                return IRQ_Utility.BytesToHexString(IRQ_Utility.GetStringMD5(tmp1));
+                return IRQ_Utility.BytesToHexString(IRQ_Utility.GetStringMD5(tagSource));
             }
             catch (Exception)
             {

@@ -50,7 +50,7 @@ namespace FensaVo.Base.IO
         {
             string temp=new String(' ',source.Length); 
 				
-            int tempint=LCMapString(LOCALE_SYSTEM_DEFAULT,LCMAP_SIMPLIFIED_CHINESE, source, source.Length, temp, source.Length); 
+            LCMapString(LOCALE_SYSTEM_DEFAULT,LCMAP_SIMPLIFIED_CHINESE, source, source.Length, temp, source.Length); 
 				
             return temp;
         }
@@ -64,7 +64,7 @@ namespace FensaVo.Base.IO
         {
             string temp=new String(' ',source.Length);
 				
-            int tempint=LCMapString(LOCALE_SYSTEM_DEFAULT,LCMAP_TRADITIONAL_CHINESE, source, source.Length, temp, source.Length); 
+            LCMapString(LOCALE_SYSTEM_DEFAULT,LCMAP_TRADITIONAL_CHINESE, source, source.Length, temp, source.Length); 
 				
             return temp;
         }

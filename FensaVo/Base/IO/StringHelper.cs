@@ -110,8 +110,7 @@ namespace FensaVo.Base.IO
                 }
             }
             string ResultStr = aOrgStr.Substring(0, result);//子串
-            string leftstr = aOrgStr.Remove(0, result);
-            afterStr = leftstr;
+            afterStr = aOrgStr.Remove(0, result);
             return ResultStr;
         }
     }

@@ -136,8 +136,6 @@ namespace FensaVo.Base.SimpleUpdate
         {
             if (!e.Cancelled && e.Error == null)
             {
-                string fn = e.UserState as string;
-
                 if (Interlocked.Increment(ref m_DownloadCount) == m_UpdateUrls.Length)
                 {
                     if (this.OnDownloadComplete != null)
@@ -293,8 +291,7 @@ namespace FensaVo.Base.SimpleUpdate
                 string strversion = fname.Substring(fname.LastIndexOf('_') + 1, fname.Length - fname.LastIndexOf('_') - 1);
                 try
                 {
-                    Version ver = new Version(strversion);
-                    return ver;
+                    return new Version(strversion);
                 }
                 catch
                 {

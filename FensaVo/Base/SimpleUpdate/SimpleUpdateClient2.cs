@@ -98,7 +98,7 @@ namespace FensaVo.Base.SimpleUpdate
                 exargs = String.Format(exargs, UPDATEMANIFESTFILE, m_UserData);
             }
 
-            CreateUpdateMainfest();
+            CreateUpdateManifest();
 
             //开始调用启动程序进行更新
             if (m_Log != null)
@@ -131,10 +131,10 @@ namespace FensaVo.Base.SimpleUpdate
                 SimpleUpdateExited(this, new SimpleUpdateExitedEventArgs(exitcode));
             }
         }
-        private void CreateUpdateMainfest()
+        private void CreateUpdateManifest()
         {
-            UpdateManifest mainfest = new UpdateManifest();
-            mainfest.UpdateToVersionId = this.m_MaxVerId;
+            UpdateManifest manifest = new UpdateManifest();
+            manifest.UpdateToVersionId = this.m_MaxVerId;
             UpdateManifest.VersionToUpdate versionObj;
             UpdateManifest.FileInfo fileInfoObj;
 
@@ -152,7 +152,7 @@ namespace FensaVo.Base.SimpleUpdate
                     versionObj.Files.Add(fileInfoObj);
                 }
 
-                mainfest.ToUpdates.Add(versionObj);
+                manifest.ToUpdates.Add(versionObj);
             }
 
             string currentDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -164,12 +164,12 @@ namespace FensaVo.Base.SimpleUpdate
                     fileInfoObj = new UpdateManifest.FileInfo();
                     fileInfoObj.File = Path.Combine(currentDir, this.ExecFilesAfterUpdate.GetKey(i));
                     fileInfoObj.Arg = this.ExecFilesAfterUpdate[i];
-                    mainfest.AfterUpdateToRun.Add(fileInfoObj);
+                    manifest.AfterUpdateToRun.Add(fileInfoObj);
                 }
             }
 
             //写出文件
-            mainfest.ToFile(SimpleUpdateClient2.UPDATEMANIFESTFILE);
+            manifest.ToFile(SimpleUpdateClient2.UPDATEMANIFESTFILE);
         }
 
         #region 文件排序
@@ -231,8 +231,7 @@ namespace FensaVo.Base.SimpleUpdate
                 string strversion = fname.Substring(fname.LastIndexOf('_') + 1, fname.Length - fname.LastIndexOf('_') - 1);
                 try
                 {
-                    Version ver = new Version(strversion);
-                    return ver;
+                    return new Version(strversion);
                 }
                 catch
                 {

@@ -383,32 +383,28 @@ namespace FensaVo.Base.Utility
             {
                 foreach (T v1 in lst1)
                 {
-                    T vv1 = v1;
                     bool isfind = false;
                     foreach (T v2 in lst2)
                     {
-                        T vv2 = v2;
-                        if (comparer.Compare(vv1,vv2)==0 )
+                        if (comparer.Compare(v1,v2)==0 )
                         {
-                            common.Add(vv1);
+                            common.Add(v1);
                             isfind = true;
                             break;
                         }
                     }
                     if (!isfind)
                     {
-                        onlyInLst1.Add(vv1);
+                        onlyInLst1.Add(v1);
                     }
                 }
 
                 foreach (T v2 in lst2)
                 {
-                    T vv2 = v2;
                     bool isfind = false;
                     foreach (T v1 in lst1)
                     {
-                        T vv1 = v1;
-                        if (comparer.Compare(vv1,vv2)==0)
+                        if (comparer.Compare(v1,v2)==0)
                         {
                             isfind = true;
                             break;
@@ -416,7 +412,7 @@ namespace FensaVo.Base.Utility
                     }
                     if (!isfind)
                     {
-                        onlyInLst2.Add(vv2);
+                        onlyInLst2.Add(v2);
                     }
                 }
 
@@ -440,7 +436,7 @@ namespace FensaVo.Base.Utility
 
             for (int i = 0; i < size; i++)
             {
-                rndchars[i] = m_rndstring[rndbytes[i] % 31];
+                rndchars[i] = m_rndstring[rndbytes[i] % m_rndstring.Length];
             }
 
             return new string(rndchars);
@@ -1036,9 +1032,9 @@ namespace FensaVo.Base.Utility
             }
             else
             {
-                Action<int> callback2 = (cc) =>
+                Action<int> countDown = (start) =>
                 {
-                    for (int i = cc; i > 0; i--)
+                    for (int i = start; i > 0; i--)
                     {
                         if (callback != null)
                         {
@@ -1056,7 +1052,7 @@ namespace FensaVo.Base.Utility
 
                 };
 
-                callback2.BeginInvoke(seconds, null, null);
+                countDown.BeginInvoke(seconds, null, null);
             }
 
         }
