@@ -6,25 +6,24 @@ namespace FensaVo.Driver
     class BufferPool
     {
         static object locker = new object();
-        static object locker2 = new object();
-        static Stack<MemoryStream> m_buf;
-        static Stack<byte[]> m_buf2;
-        static Stack<CommandResponse> m_buf3;
+        static Stack<MemoryStream> m_Streams;
+        static Stack<byte[]> m_ByteArrays;
+        static Stack<CommandResponse> m_Responses;
         static int m_size = 0;
         /// <summary>
         /// 初始化Buffer
         /// </summary>
         public static void Init(int count, int size)
         {
-            m_buf = new Stack<MemoryStream>(count);
-            m_buf2 = new Stack<byte[]>(count);
-            m_buf3 = new Stack<CommandResponse>(count);
+            m_Streams = new Stack<MemoryStream>(count);
+            m_ByteArrays = new Stack<byte[]>(count);
+            m_Responses = new Stack<CommandResponse>(count);
             m_size = size;
             for (int i = 0; i < count; i++)
             {
-                m_buf.Push(new MemoryStream(size));
-                m_buf2.Push(new byte[size]);
-                m_buf3.Push(new CommandResponse());
+                m_Streams.Push(new MemoryStream(size));
+                m_ByteArrays.Push(new byte[size]);
+                m_Responses.Push(new CommandResponse());
             }
         }
 
@@ -32,29 +31,29 @@ namespace FensaVo.Driver
         {
             lock (locker)
             {
-                if (m_buf.Count <= 0)
+                if (m_Streams.Count <= 0)
                 {
                     for (int i = 0; i < 16; i++)
                     {
-                        m_buf.Push(new MemoryStream(m_size));
+                        m_Streams.Push(new MemoryStream(m_size));
                     }
                 }
-                return m_buf.Pop();
+                return m_Streams.Pop();
             }
         }
 
-        public static CommandResponse GetBufed()
+        public static CommandResponse GetCommandResponse()
         {
             lock (locker)
             {
-                if (m_buf3.Count <= 0)
+                if (m_Responses.Count <= 0)
                 {
                     for (int i = 0; i < 16; i++)
                     {
-                        m_buf3.Push(new CommandResponse());
+                        m_Responses.Push(new CommandResponse());
                     }
                 }
-                return m_buf3.Pop();
+                return m_Responses.Pop();
             }
         }
 
@@ -63,7 +62,7 @@ namespace FensaVo.Driver
             lock (locker)
             {
                 ms.Position = 0;
-                m_buf.Push(ms);
+                m_Streams.Push(ms);
             }
         }
 
@@ -71,7 +70,7 @@ namespace FensaVo.Driver
         {
             lock (locker)
             {
-                m_buf2.Push(buf);
+                m_ByteArrays.Push(buf);
             }
         }
 
@@ -79,7 +78,7 @@ namespace FensaVo.Driver
         {
             lock (locker)
             {
-                m_buf3.Push(cmd);
+                m_Responses.Push(cmd);
             }
         }
 
@@ -87,14 +86,14 @@ namespace FensaVo.Driver
         {
             lock (locker)
             {
-                if (m_buf2.Count <= 0)
+                if (m_ByteArrays.Count <= 0)
                 {
                     for (int i = 0; i < 16; i++)
                     {
-                        m_buf2.Push(new byte[m_size]);
+                        m_ByteArrays.Push(new byte[m_size]);
                     }
                 }
-                return m_buf2.Pop();
+                return m_ByteArrays.Pop();
             }
         }
     }

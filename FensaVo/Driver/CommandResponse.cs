@@ -92,7 +92,7 @@ namespace FensaVo.Driver {
 
 			if (RemainLen >= remainParamLen)
 			{
-				CommandResponse cr = BufferPool.GetBufed();
+				CommandResponse cr = BufferPool.GetCommandResponse();
 				switch (m_cmdid)
 				{
 					#region m_cmdid
@@ -111,29 +111,24 @@ namespace FensaVo.Driver {
 					case IRQ_Ctl_Commands.GetPortAsInt:
 					case IRQ_Ctl_Commands.GetGamePauseTime:
 						{
-							int dist = IRQ_BinaryRW.ReadInt32(ms);
-							cr.Arg=dist;
+							cr.Arg = IRQ_BinaryRW.ReadInt32(ms);
 						} break;
 					case IRQ_Ctl_Commands.GetPortAsBytes:
 						{
-							byte[] data = IRQ_BinaryRW.ReadBytes4(ms);
-							cr.Arg= data;
+							cr.Arg = IRQ_BinaryRW.ReadBytes4(ms);
 						} break;
 					case IRQ_Ctl_Commands.GetPortAsFloat:
 						{
-							float val = IRQ_BinaryRW.ReadFloat(ms);
-							cr.Arg= val;
+							cr.Arg = IRQ_BinaryRW.ReadFloat(ms);
 						} break;
 					case IRQ_Ctl_Commands.GetPortAsLong:
 						{
-							long val = IRQ_BinaryRW.ReadLong64(ms);
-							cr.Arg=val;
+							cr.Arg = IRQ_BinaryRW.ReadLong64(ms);
 						} break;
 					case IRQ_Ctl_Commands.GetPortAsString:
 						{
 							ushort len = IRQ_BinaryRW.ReadUShort(ms);
-							string str = IRQ_BinaryRW.ReadString(ms, len, Encoding.UTF8);
-							cr.Arg=str;
+							cr.Arg = IRQ_BinaryRW.ReadString(ms, len, Encoding.UTF8);
 						} break;
 					case 9998:
 						{
@@ -158,8 +153,7 @@ namespace FensaVo.Driver {
 					case IRQ_Ctl_Commands.HasObst:
 					default:
 						{
-							int arg = IRQ_BinaryRW.ReadInt32(ms);
-							cr.Arg=arg;
+							cr.Arg = IRQ_BinaryRW.ReadInt32(ms);
 						} break;
 					#endregion
 				}
@@ -191,8 +185,7 @@ namespace FensaVo.Driver {
 					m_cmdid = IRQ_BinaryRW.ReadUShort(buf, ref offset);
 					if (m_cmdid == 0)
 					{
-						StringBuilder b = new StringBuilder();
-						throw new Exception("错误.数据:" + b.ToString());
+						throw new Exception("错误.数据:");
 
 					}
 				}
@@ -202,9 +195,8 @@ namespace FensaVo.Driver {
 				return Empty;
 			}
 
-			int remainParamLen = 0;//指令参数的长度
-			remainParamLen = IRQ_BinaryRW.ReadUShort(buf, ref offset);
-			CommandResponse cr = BufferPool.GetBufed();
+			int remainParamLen = IRQ_BinaryRW.ReadUShort(buf, ref offset);//指令参数的长度
+			CommandResponse cr = BufferPool.GetCommandResponse();
 			switch (m_cmdid)
 			{
 				#region m_cmdid
@@ -224,28 +216,23 @@ namespace FensaVo.Driver {
 				case IRQ_Ctl_Commands.GetGamePauseTime:
 				case IRQ_Ctl_Commands.GetHostBattery:
 					{
-						int dist = IRQ_BinaryRW.ReadInt32(buf, ref offset);
-						cr.Arg = dist;
+						cr.Arg = IRQ_BinaryRW.ReadInt32(buf, ref offset);
 					} break;
 				case IRQ_Ctl_Commands.GetPortAsFloat:
 					{
-						float val = IRQ_BinaryRW.ReadFloat(buf, ref offset);
-						cr.Arg=val;
+						cr.Arg = IRQ_BinaryRW.ReadFloat(buf, ref offset);
 					} break;
 				case IRQ_Ctl_Commands.GetPortAsLong:
 					{
-						long val = IRQ_BinaryRW.ReadLong64(buf, ref offset);
-						cr.Arg = val;
+						cr.Arg = IRQ_BinaryRW.ReadLong64(buf, ref offset);
 					} break;
 				case IRQ_Ctl_Commands.GetPortAsString:
 					{
-						string str = IRQ_BinaryRW.ReadString2(buf, ref offset, Encoding.UTF8);
-						cr.Arg = str;
+						cr.Arg = IRQ_BinaryRW.ReadString2(buf, ref offset, Encoding.UTF8);
 					} break;
 				case IRQ_Ctl_Commands.GetPortAsBytes:
 					{
-						byte[] bytes = IRQ_BinaryRW.ReadBytes(buf, ref offset, remainParamLen);
-						cr.Arg = bytes;
+						cr.Arg = IRQ_BinaryRW.ReadBytes(buf, ref offset, remainParamLen);
 					} break;
 				case 9998:
 					{
@@ -271,8 +258,7 @@ namespace FensaVo.Driver {
 				case IRQ_Ctl_Commands.HasObst:
 				default:
 					{
-						int arg = IRQ_BinaryRW.ReadInt32(buf, ref offset);
-						cr.Arg=arg;
+						cr.Arg = IRQ_BinaryRW.ReadInt32(buf, ref offset);
 					} break;
 				#endregion
 			}

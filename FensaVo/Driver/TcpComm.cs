@@ -680,17 +680,17 @@ namespace FensaVo.Driver
                 }
                 lock (m_sendQueue)
                 {
-                    var b2 = new byte[buf.Length + 4];
-                    var b = BitConverter.GetBytes(buf.Length);
-                    Array.Copy(b, b2, b.Length);
-                    Array.Copy(buf, 0, b2, 4, buf.Length);
+                    var frame = new byte[buf.Length + 4];
+                    var lengthPrefix = BitConverter.GetBytes(buf.Length);
+                    Array.Copy(lengthPrefix, frame, lengthPrefix.Length);
+                    Array.Copy(buf, 0, frame, 4, buf.Length);
                     if (!m_Sending)
                     {
                         m_Sending = true;
                         try
                         {
-                            var ss = new SendState(b2, 0);
-                            TcpSocket.BeginSend(b2, 0, b2.Length, SocketFlags.None, new AsyncCallback(EndSend), ss);
+                            var ss = new SendState(frame, 0);
+                            TcpSocket.BeginSend(frame, 0, frame.Length, SocketFlags.None, new AsyncCallback(EndSend), ss);
                         }
                         catch
                         {
@@ -702,23 +702,23 @@ namespace FensaVo.Driver
                     }
                     else
                     {
-                        m_sendQueue.Enqueue(b2);
+                        m_sendQueue.Enqueue(frame);
                     }
                 }
             }
 
             private void EndSend(IAsyncResult ir)
             {
-                var a = ir.AsyncState as SendState;
+                var state = ir.AsyncState as SendState;
                 try
                 {
                     var len = TcpSocket.EndSend(ir);
-                    if (a.Buffer.Length > a.Offset + len)
+                    if (state.Buffer.Length > state.Offset + len)
                     {
-                        a.Offset += len;
+                        state.Offset += len;
 
-                        TcpSocket.BeginSend(a.Buffer, a.Offset, a.Buffer.Length - a.Offset,
-                            SocketFlags.None, new AsyncCallback(EndSend), a);
+                        TcpSocket.BeginSend(state.Buffer, state.Offset, state.Buffer.Length - state.Offset,
+                            SocketFlags.None, new AsyncCallback(EndSend), state);
                     }
                     else
                     {

@@ -473,8 +473,7 @@ namespace FensaVo.Network
             int readSize = ReadBytes(this.m_buffer, 0, length);
             if (readSize > 0)
             {
-                string tmp = encoding.GetString(m_buffer, 0, readSize);
-                return tmp;
+                return encoding.GetString(m_buffer, 0, readSize);
             }
             return String.Empty;
         }
@@ -496,8 +495,7 @@ namespace FensaVo.Network
             int readSize = ReadBytes(buf, 0, length);
             if (readSize > 0)
             {
-                string tmp = encoding.GetString(buf, 0, readSize);
-                return tmp;
+                return encoding.GetString(buf, 0, readSize);
             }
             return String.Empty;
         }
@@ -607,10 +605,10 @@ namespace FensaVo.Network
 
         public long ReadLong64()
         {
-            if (Length < 8)
-                throw new ArgumentOutOfRangeException("byteQueue的长度已经不够" + 8.ToString());
+            if (Length < sizeof(long))
+                throw new ArgumentOutOfRangeException("byteQueue的长度已经不够" + sizeof(long).ToString());
             EnsureBuffer();
-            int readSize = ReadBytes(m_buffer, 0, 8);
+            int readSize = ReadBytes(m_buffer, 0, sizeof(long));
 
             if (readSize > 0)
                 return BitConverter.ToInt64(m_buffer, 0);
@@ -661,7 +659,7 @@ namespace FensaVo.Network
             if (Length == 0)
                 throw new ArgumentOutOfRangeException("byteQueue的长度已经为0");
             EnsureBuffer();
-            int readSize = PeekBytes(peekOffset, m_buffer, 0, 8);
+            int readSize = PeekBytes(peekOffset, m_buffer, 0, sizeof(long));
 
             if (readSize > 0)
                 return BitConverter.ToInt64(m_buffer, 0);

@@ -22,7 +22,7 @@ namespace FensaVo.Base.Cache
 
 
         private static IRQ_Cache m_instence = null;
-        private static object locker2 = new object();
+        private static object globalLocker = new object();
         /// <summary>
         /// 单例模式下，保持常驻内存的全局缓存
         /// </summary>
@@ -30,7 +30,7 @@ namespace FensaVo.Base.Cache
         {
             get
             {
-                lock (locker2)
+                lock (globalLocker)
                 {
                     if (m_instence == null)
                     {
